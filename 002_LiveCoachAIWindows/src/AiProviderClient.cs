@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
-using LiveCoachAI.Windows.Models;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -1,4 +1,3 @@
-using LiveCoachAI.ForceReadEngine;
 
 namespace LiveCoachAI.Windows;
 

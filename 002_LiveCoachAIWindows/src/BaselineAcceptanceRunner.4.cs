@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using LiveCoachAI.AppCore;
 
 namespace LiveCoachAI.Windows;
 

@@ -1,4 +1,3 @@
-using LiveCoachAI.Windows.Models;
 
 namespace LiveCoachAI.Windows;
 

@@ -5,13 +5,6 @@ using System.Net.Http;
 using System.Drawing;
 using System.Text.Json;
 using System.Windows.Forms;
-using LiveCoachAI.Windows.Ai;
-using LiveCoachAI.Windows.Analysis;
-using LiveCoachAI.Windows.Capture;
-using LiveCoachAI.Windows.Cdp;
-using LiveCoachAI.Windows.Diagnostics;
-using LiveCoachAI.Windows.Fusion;
-using LiveCoachAI.Windows.Storage;
 namespace LiveCoachAI.Windows;
 internal sealed partial class MainForm : Form
 {

@@ -47,3 +47,27 @@ internal sealed record AiReplayMetric(
     int Last,
     int Min,
     int Max);
+
+/// <summary>
+/// One switch per entry point whose class builds so far; each returns its exit code.
+/// </summary>
+internal static class Program
+{
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        foreach (var source in new[] { TimeSources.Video, TimeSources.Audio, TimeSources.Metrics, TimeSources.Window, TimeSources.Advice, TimeSources.System })
+        {
+            TimeSyncEngine.RegisterSource(source);
+        }
+
+        switch (args.Length > 0 ? args[0] : "")
+        {
+            case "--cartoon-simulation": return CartoonOverlaySimulation.Run();
+            case "--progressive-simulation": return ProgressiveReminderSimulation.Run();
+        }
+
+        Console.Error.WriteLine("usage: LiveCoachAI.Windows.exe --cartoon-simulation | --progressive-simulation");
+        return 2;
+    }
+}

@@ -227,7 +227,7 @@ namespace LiveCoachAI.Windows
             }
         }
 
-        public void DiscardTargets(IReadOnlySet<string> displayNames, long now, string reason)
+        public void DiscardTargets(ISet<string> displayNames, long now, string reason)
         {
             foreach (var task in tasks.Values.Where(item => displayNames.Contains(item.Action.DisplayName)
                 && item.State is RelationshipTaskState.Candidate or RelationshipTaskState.Selected or RelationshipTaskState.Paused))

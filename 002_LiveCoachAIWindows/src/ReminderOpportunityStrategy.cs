@@ -12,7 +12,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using NAudio.WinForms;
 
 namespace LiveCoachAI.Windows;
 

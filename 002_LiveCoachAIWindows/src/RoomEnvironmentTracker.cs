@@ -1,5 +1,4 @@
 using System.Globalization;
-using LiveCoachAI.Shared;
 
 namespace LiveCoachAI.Windows;
 

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using LiveCoachAI.Windows;
-using LiveCoachAI.Windows.AudioRouting;
 
 namespace LiveCoachAI.Windows;
 

@@ -1,11 +1,13 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Net.Http.Json;
+using System.Runtime.InteropServices;
 
 namespace LiveCoachRelay;
 
@@ -43,7 +45,7 @@ internal sealed class RelayStateStore
         this.path = path;
         this.snapshots = snapshots;
         this.signals = signals;
-        var directory = Path.GetDirectoryName(path) ?? AppContext.BaseDirectory;
+        var directory = Path.GetDirectoryName(Path.GetFullPath(path)) ?? AppContext.BaseDirectory;
         // Signals sit beside the advice file with "-signals" appended to its base name, for
         // example state.json gives state-signals.json; LoadSignals must derive the same name or
         // restarts lose signals.
@@ -82,7 +84,7 @@ internal sealed class RelayStateStore
     {
         try
         {
-            var directory = Path.GetDirectoryName(statePath) ?? AppContext.BaseDirectory;
+            var directory = Path.GetDirectoryName(Path.GetFullPath(statePath)) ?? AppContext.BaseDirectory;
             var path = Path.Combine(directory, Path.GetFileNameWithoutExtension(statePath) + "-signals.json");
             if (File.Exists(path))
             {
@@ -256,7 +258,7 @@ internal sealed class RelayStateStore
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path) ?? AppContext.BaseDirectory);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)) ?? AppContext.BaseDirectory);
             var json = JsonSerializer.Serialize(snapshots.ToDictionary(pair => pair.Key, pair => pair.Value), ProgramJson.Options);
             // The advice file is written first; a failure there skips the signals write too,
             // leaving the older signals file in place.
@@ -270,3 +272,207 @@ internal sealed class RelayStateStore
         }
     }
 }
+
+/// <summary>
+/// Serves RelayStateStore on one HttpListener at RelayOptions.Prefix until Ctrl+C or SIGTERM;
+/// the routes and the key header are listed in the README.
+/// </summary>
+internal static class Program
+{
+    /// <summary>
+    /// With a non-empty RelayOptions.Key, a request without this header holding the key gets 401.
+    /// </summary>
+    public const string KeyHeader = "X-LiveCoach-Relay-Key";
+
+    public static async Task Main(string[] args)
+    {
+        using var stopping = new CancellationTokenSource();
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stopping.Cancel(); });
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stopping.Cancel(); });
+        await RunAsync(args, stopping.Token);
+    }
+
+    public static async Task RunAsync(string[] args, CancellationToken stopping)
+    {
+        var options = RelayOptions.From(args);
+        var store = RelayStateStore.Load(options.StatePath);
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(options.Prefix);
+        listener.Start();
+        Console.WriteLine($"LiveCoachRelay listening on {options.Prefix} public {options.PublicBaseUrl} rooms {store.RoomCount}");
+        using (stopping.Register(listener.Stop))
+        {
+            while (!stopping.IsCancellationRequested)
+            {
+                try
+                {
+                    var context = await listener.GetContextAsync();
+                    _ = Task.Run(() => HandleAsync(context, options, store));
+                }
+                catch (Exception) when (stopping.IsCancellationRequested)
+                {
+                }
+            }
+        }
+        store.SaveQuietly();
+    }
+
+    private static async Task HandleAsync(HttpListenerContext context, RelayOptions options, RelayStateStore store)
+    {
+        int status;
+        object answer;
+        try
+        {
+            (status, answer) = options.Key.Length > 0 && context.Request.Headers[KeyHeader] != options.Key
+                ? (401, new { ok = false, error = "missing or wrong " + KeyHeader })
+                : await RouteAsync(context.Request, options, store);
+        }
+        catch (Exception exception)
+        {
+            // A body that does not parse, or lacks what the store needs, answers 400 and the
+            // listener goes on serving.
+            (status, answer) = (400, new { ok = false, error = exception.Message });
+        }
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(answer, ProgramJson.Options);
+        context.Response.StatusCode = status;
+        context.Response.ContentType = "application/json; charset=utf-8";
+        context.Response.ContentLength64 = bytes.Length;
+        await context.Response.OutputStream.WriteAsync(bytes);
+        context.Response.Close();
+    }
+
+    private static async Task<(int, object)> RouteAsync(HttpListenerRequest http, RelayOptions options, RelayStateStore store)
+    {
+        var path = http.Url!.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+        object? answer = (http.HttpMethod, path) switch
+        {
+            ("GET", ["api", "rooms"]) => new { ok = true, rooms = store.GetRooms() },
+            ("POST", ["api", "rooms", var room, "advice"]) => Saved(store, new { ok = true, room, snapshot = store.Publish(room, await ReadAsync<AdvicePublishRequest>(http)) }),
+            ("GET", ["api", "rooms", var room, "advice"]) => store.GetResponse(room),
+            ("POST", ["api", "rooms", var room, "signals"]) => Saved(store, new { ok = true, room, snapshot = store.PublishSignal(room, await ReadAsync<LiveSignalUploadRequest>(http)) }),
+            ("GET", ["api", "rooms", var room, "signals"]) => store.GetSignalResponse(room),
+            ("POST", ["api", "rooms", var room, "bigboard", "request"]) => new { ok = true, room, request = store.PublishBigBoardRequest(room, await ReadAsync<BigBoardRequestUpload>(http)) },
+            ("GET", ["api", "rooms", var room, "bigboard", "request"]) => store.GetBigBoardRequestResponse(room),
+            ("POST", ["api", "rooms", var room, "bigboard", "report"]) => new { ok = true, room, report = store.PublishBigBoardReport(room, await ReadAsync<BigBoardReportUpload>(http)) },
+            ("GET", ["api", "rooms", var room, "bigboard", "report"]) => store.GetBigBoardReportResponse(room, http.QueryString["request_id"]),
+            ("POST", ["api", "anchor-sessions"]) => await SaveAnchorSessionAsync(options.AnchorRoot, await ReadAsync<AnchorSessionUploadRequest>(http)),
+            _ => null
+        };
+        return answer is null ? (404, new { ok = false, error = $"no route {http.HttpMethod} {http.Url.AbsolutePath}" }) : (200, answer);
+    }
+
+    private static async Task<T> ReadAsync<T>(HttpListenerRequest http) =>
+        await JsonSerializer.DeserializeAsync<T>(http.InputStream, ProgramJson.Options) ?? throw new JsonException("The body is null.");
+
+    private static object Saved(RelayStateStore store, object answer)
+    {
+        store.SaveQuietly();
+        return answer;
+    }
+
+    /// <summary>
+    /// Writes each JSON part the upload carries, and its video list, to
+    /// AnchorRoot/{anchor_id}/{session_id}/{part}.json; the videos themselves stay with the client.
+    /// </summary>
+    private static async Task<object> SaveAnchorSessionAsync(string anchorRoot, AnchorSessionUploadRequest upload)
+    {
+        var directory = Path.Combine(anchorRoot, upload.AnchorId, upload.SessionId);
+        Directory.CreateDirectory(directory);
+        var parts = new Dictionary<string, object?>
+        {
+            ["profile"] = upload.Profile,
+            ["style_card"] = upload.StyleCard,
+            ["operating_model"] = upload.OperatingModel,
+            ["session_plan"] = upload.SessionPlan,
+            ["trigger_policy"] = upload.TriggerPolicy,
+            ["profile_draft"] = upload.ProfileDraft,
+            ["upload_status"] = upload.UploadStatus,
+            ["videos"] = upload.Videos
+        };
+        var files = new List<string>();
+        foreach (var (name, part) in parts.Where(pair => pair.Value is not null))
+        {
+            await File.WriteAllTextAsync(Path.Combine(directory, name + ".json"), JsonSerializer.Serialize(part, ProgramJson.Options));
+            files.Add(name + ".json");
+        }
+        return new { ok = true, anchorId = upload.AnchorId, sessionId = upload.SessionId, directory, files };
+    }
+}
+
+/// <summary>
+/// The relay's copy of one reply direction the coach offers with a reminder.
+/// </summary>
+internal sealed record ReminderDirectionSnapshot(string DirectionType, string ApplicableWhen, string ActionText, string ExampleText, int Rank);
+
+internal sealed record LiveSignalComment(string UserName, string Content);
+
+internal sealed record LiveSignalGift(string GiftName, int Count, double Value);
+
+/// <summary>
+/// Figures are nullable, so one the anchor's client could not read stays apart from a real 0.
+/// </summary>
+internal sealed record LiveSignalUploadRequest(
+    string AnchorId,
+    string LiveId,
+    string Source,
+    bool? IsLiving,
+    int? Viewers,
+    int? CumulativeViewers,
+    int? CumulativeComments,
+    int? NewFollowers,
+    int? AverageWatchSeconds,
+    int? Likes,
+    int? Heat,
+    int? Participants,
+    int? PkBoardCount,
+    IReadOnlyList<LiveSignalComment>? Comments,
+    IReadOnlyList<LiveSignalGift>? Gifts,
+    long TimestampMs);
+
+internal sealed record LiveSignalSnapshot(
+    string Room,
+    string AnchorId,
+    string LiveId,
+    string Source,
+    bool? IsLiving,
+    int? Viewers,
+    int? CumulativeViewers,
+    int? CumulativeComments,
+    int? NewFollowers,
+    int? AverageWatchSeconds,
+    int? Likes,
+    int? Heat,
+    int? Participants,
+    int? PkBoardCount,
+    IReadOnlyList<LiveSignalComment> Comments,
+    IReadOnlyList<LiveSignalGift> Gifts,
+    long TimestampMs,
+    DateTimeOffset UpdatedAtUtc,
+    long Sequence);
+
+internal sealed record BigBoardRequestUpload(string RequestId, long RequestedAtMs);
+
+internal sealed record BigBoardRequestSnapshot(string Room, string RequestId, long RequestedAtMs, DateTimeOffset UpdatedAtUtc, long Sequence);
+
+internal sealed record BigBoardReportUpload(
+    string RequestId,
+    string Status,
+    string? Model,
+    long GeneratedAtMs,
+    long DataCutoffMs,
+    long LatencyMs,
+    JsonElement? Report,
+    string? Error);
+
+internal sealed record BigBoardReportSnapshot(
+    string Room,
+    string RequestId,
+    string Status,
+    string Model,
+    long GeneratedAtMs,
+    long DataCutoffMs,
+    long LatencyMs,
+    JsonElement? Report,
+    string Error,
+    DateTimeOffset UpdatedAtUtc,
+    long Sequence);
