@@ -39,7 +39,7 @@ internal static class AiRuntimePolicyVerifier
                 Environment.SetEnvironmentVariable(name, null);
             }
 
-            var config = DoubaoBehaviorConfig.Load(allowEmptyApiKey: false);
+            var config = DoubaoBehaviorConfig.Load(allowDpapiCredential: false);
             var qwenDefaultOff = !LocalVisionSemanticService.IsEnabledByEnvironment();
             // Set only after the default-off read, since both checks share one variable.
             Environment.SetEnvironmentVariable("LIVECOACH_QWEN3_VL_ENABLED", "true");

@@ -30,11 +30,11 @@ internal sealed class AudioCaptureService : IDisposable
     private const int MmSysErrNoError = 0;
     private const int WimData = 0x3C0;
     private const int WhdrPrepared = 0x00000002;
-    private const double SilenceSampleThreshold = 0.01;
+    internal const double SilenceSampleThreshold = 0.01;
     private const double RmsSilenceThreshold = 0.005;
     private const double SilenceRatioThreshold = 0.95;
     private const double RmsLowVolumeThreshold = 0.03;
-    private const double ClippingSampleThreshold = 0.98;
+    internal const double ClippingSampleThreshold = 0.98;
     private const double ClippingRatioThreshold = 0.01;
 
     private readonly string capturesRoot;
@@ -635,7 +635,7 @@ internal sealed class AudioCaptureService : IDisposable
             captureQuality);
     }
 
-    private static string ClassifyCaptureQuality(double rmsVolume, double silenceRatio, double clippingRatio)
+    internal static string ClassifyCaptureQuality(double rmsVolume, double silenceRatio, double clippingRatio)
     {
         // The checks run in a fixed order. Silence wins over clipping, and clipping wins over low
         // volume. A clip that is 96% silent is "silence" even if it also clips.
@@ -800,7 +800,7 @@ internal sealed class AudioCaptureService : IDisposable
         writer.Write((uint)dataBytes);
     }
 
-    private static double RoundMetric(double value)
+    internal static double RoundMetric(double value)
     {
         return Math.Round(value, 6, MidpointRounding.AwayFromZero);
     }
@@ -827,9 +827,9 @@ internal sealed class AudioCaptureService : IDisposable
     {
         try
         {
-            if (selectedDeviceId is >= 0 && selectedDeviceId.Value < global::NAudio.Wave.WaveIn.DeviceCount)
+            if (selectedDeviceId is >= 0 && selectedDeviceId.Value < global::NAudio.Wave.WaveInEvent.DeviceCount)
             {
-                var capabilities = global::NAudio.Wave.WaveIn.GetCapabilities(selectedDeviceId.Value);
+                var capabilities = global::NAudio.Wave.WaveInEvent.GetCapabilities(selectedDeviceId.Value);
                 return capabilities.ProductName;
             }
         }
@@ -855,7 +855,7 @@ internal sealed class AudioCaptureService : IDisposable
         }
     }
 
-    private static void LogFailure(string stage, string message)
+    internal static void LogFailure(string stage, string message)
     {
         LiveSyncTestLog.Write(
             "AudioCaptureFailure",

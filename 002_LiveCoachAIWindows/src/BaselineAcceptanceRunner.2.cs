@@ -24,7 +24,7 @@ internal static partial class BaselineAcceptanceRunner
             row.FaultMode = "main_timeout";
             records.Add(row);
             // The AI stage runs offline. FaultMode on the row tells it which failure to simulate.
-            await RunAiAsync(row, output, useNetwork: false);
+            await RunAiAsync(row, output, currentValueGate: false);
             // The whole record list is rewritten after every case, so the file reflects progress
             // even if a later case fails.
             await WriteJsonl(Path.Combine(output, "baseline_cases.jsonl"), records);
@@ -91,7 +91,7 @@ internal static partial class BaselineAcceptanceRunner
             row.RunKind = "fault_injection";
             row.FaultMode = fault.Item4;
             records.Add(row);
-            await RunAiAsync(row, output, useNetwork: false);
+            await RunAiAsync(row, output, currentValueGate: false);
             await WriteJsonl(Path.Combine(output, "baseline_cases.jsonl"), records);
         }
     }
@@ -295,7 +295,7 @@ internal static partial class BaselineAcceptanceRunner
         current = Frame(session, eventTimestamp, baseline, comments, gifts, currentGifts, scene?.IsPkActive == true, earlierRanks, currentRanks);
         // Only the audio failure case overrides the audio keywords, reporting no input and a long
         // silence. The map is copied first, so the frame's original map is not altered.
-        if (trigger == "audio_failure") current = current with { KeywordMap = new Dictionary<string, string>(current.KeywordMap) { ["audio.has_input"] = "False", ["audio.silent_too_long"] = "True" } };
+        if (trigger == "audio_failure") current = current with { KeywordMap = new Dictionary<string, string>(current.KeywordMap.ToDictionary(item => item.Key, item => item.Value)) { ["audio.has_input"] = "False", ["audio.silent_too_long"] = "True" } };
         decision = gate.Evaluate(current, null, null, scene, anchorSemantic, null);
         events.AddRange(comments.Select(x => new { x.TimestampMs, Type = "comment", x.UserName, Content = x.Content }));
         events.AddRange(gifts.Select(x => new { x.TimestampMs, Type = "gift", x.UserName, GiftName = x.GiftName, Value = x.Value }));

@@ -9,7 +9,7 @@ internal static partial class BaselineAcceptanceRunner
         string requested,
         long now,
         string session,
-        bool highLoad,
+        bool highLoadAllOnly = false,
         bool finalHighLoad = false)
     {
         var evidence = new List<AudienceRelationshipEvidenceRecord>();
@@ -21,7 +21,7 @@ internal static partial class BaselineAcceptanceRunner
             0, 0,
             90_000, 20_000, 5);
         var activeSince = now - 1_680_000;
-        int viewers = highLoad ? 50 : 5;
+        int viewers = highLoadAllOnly ? 50 : 5;
         var selectedOnline = new[] {
             Rank("小暖", "Lv10", 0)
         };
@@ -40,6 +40,18 @@ internal static partial class BaselineAcceptanceRunner
             bool newGift) =>
             CreateFrame(session0, timestampMs, viewerCount, comments, rank, newGift);
 
+        // The host speaks the published line at the given time, as the dry microphone would
+        // confirm it, so the gate can credit the viewer's next positive response to an executed
+        // reminder. A decision that did not trigger, or whose evidence went stale, publishes nothing.
+        void ConfirmFresh(HighValueSceneGateDecision published, long spokenAt, string spokenLine)
+        {
+            if (!published.ShouldTrigger || !HighValueSceneGate.IsEvidenceFreshForPublish(published, spokenAt)) return;
+            gate.MarkGenerated(published, spokenAt);
+            gate.CommitCooldown(published, spokenAt);
+            gate.ObserveReminderExecution(new ReminderExecutionSignal(
+                published.RelationshipAction?.TaskId ?? "", published.TargetName, spokenLine, spokenLine, spokenAt, 1));
+        }
+
         SignalFrame frame = Frame(activeSince, viewers, Array.Empty<SimComment>(), Array.Empty<AiCommercialRankInput>(), false);
         // The first evaluation only seeds the gate's activity baseline 1_680_000 ms (28 minutes)
         // before now; its decision is discarded.
@@ -49,7 +61,7 @@ internal static partial class BaselineAcceptanceRunner
         HighValueSceneGateDecision decision = new(
             false, "none", "not_run", 0, "", "", "", 0, 0, false, null, "", 0, null, null, null, null, null, 0, null);
 
-        if (highLoad)
+        if (highLoadAllOnly)
         {
             // The high-load path uses two viewers in one topic and returns right away, so the
             // relationship ladder below never runs for it.
@@ -306,7 +318,7 @@ internal static partial class BaselineAcceptanceRunner
         // Writing to a .tmp file and then moving it over the target means readers never see a
         // half-written JSONL.
         var temp = path + ".tmp";
-        await using var writer = new StreamWriter(temp, false, new UTF8Encoding(false));
+        using var writer = new StreamWriter(temp, false, new UTF8Encoding(false));
         foreach (var record in records)
         {
             var json = JsonSerializer.Serialize(record.Export(), JsonOptions);

@@ -121,8 +121,8 @@ internal static partial class BaselineAcceptanceRunner
                     step,
                     baseNow + offset,
                     caseId,
-                    throughSessionSummary: false,
-                    afterReconnect: false),
+                    highLoadAllOnly: false,
+                    finalHighLoad: false),
                 expectedRelationshipLevel: step);
         }
 

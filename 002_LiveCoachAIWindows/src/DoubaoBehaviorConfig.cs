@@ -132,7 +132,7 @@ internal sealed class DoubaoBehaviorConfig {
     /// Strips every whitespace and control character, including inner ones, so " ab c\n" becomes
     /// "abc".
     /// </summary>
-    private static string Clean(string? value) {
+    internal static string Clean(string? value) {
         return string.IsNullOrWhiteSpace(value)
             ? ""
             : new string(value.Where(character => !char.IsControl(character) && !char.IsWhiteSpace(character))

@@ -66,4 +66,13 @@ internal sealed record FastCoachPartialAdvice(
     string ImmediateBenefit = "",
     string FollowUpDirection = "",
     string DeliveryCue = "",
-    bool ExpectsDirections = true);
+    bool ExpectsDirections = true)
+{
+    // MainForm reads the partial under the names the host panel uses.
+    public string MessageToHost => TeleprompterLine;
+    public long FirstLineLatencyMs => LatencyMs;
+    public string LiveRoomDiagnosis => ImmediateBenefit;
+    public string WhyItMatters => FollowUpDirection;
+}
+
+internal sealed record FastAdviceGenerationBenchmark(bool Success, int? TotalTokens, long? CompletedMs);

@@ -45,6 +45,19 @@ internal sealed record FastCoachAdviceRecord(
     bool StaleResultDiscarded = false,
     bool OverlayFullyDisplayed = false)
 {
+    // The analyzer settles these after the record is built, so they are settable.
+    public string Status { get; set; } = Status;
+    public string OverallStatus { get; set; } = OverallStatus;
+    public string MainStatus { get; set; } = MainStatus;
+    public string MainError { get; set; } = MainError;
+    public long? MainElapsedMs { get; set; } = MainElapsedMs;
+    public string AuxiliaryStatus { get; set; } = AuxiliaryStatus;
+    public string AuxiliaryError { get; set; } = AuxiliaryError;
+    public long? AuxiliaryElapsedMs { get; set; } = AuxiliaryElapsedMs;
+    public long? MainArrivalMs { get; set; } = MainArrivalMs;
+    public long? DirectionArrivalMs { get; set; } = DirectionArrivalMs;
+    public long? ReminderTotalAgeMs { get; set; } = ReminderTotalAgeMs;
+
     /// <summary>
     /// Error is always empty here. A null input yields empty ids, null window bounds and an empty
     /// LiveSessionId, and the model name always comes from config.

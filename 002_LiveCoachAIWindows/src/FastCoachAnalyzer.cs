@@ -12,11 +12,11 @@ internal sealed partial class FastCoachAnalyzer
     /// </summary>
     private async Task<FastCoachAnalyzeStats> AnalyzeSplitAsync(
         AiAnalysisInput? input,
-        CapturedFrame? currentFrame,
+        SignalFrame? currentFrame,
         DoubaoBehaviorConfig config,
         long timestampMs,
         long started,
-        ReminderGateDecision gateDecision,
+        HighValueSceneGateDecision gateDecision,
         ReminderDecisionCard decisionCard,
         string auxiliaryContextJson,
         IReadOnlyList<RecentReminderReference> recentReminders,

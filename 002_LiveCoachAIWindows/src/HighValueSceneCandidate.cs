@@ -25,4 +25,6 @@ internal sealed record HighValueSceneCandidate(
     TopicEvidenceBrief? TopicEvidence = null,
     CoreAudienceCircleBrief? CoreAudienceCircle = null,
     AudienceRelationshipActionBrief? RelationshipAction = null,
-    long EventTimestampMs = 0);
+    long EventTimestampMs = 0,
+    IReadOnlyList<string>? Evidence = null,
+    long CommentReceivedAtMs = 0);

@@ -445,3 +445,91 @@ internal sealed class WindowSelector : IDisposable
         validationTimer.Dispose();
     }
 }
+
+/// <summary>
+/// Finds the video preview inside the WeChat Channels live companion window ("直播伴侣"): a title
+/// bar on top, the scene list on the left, comments on the right, controls at the bottom and the
+/// portrait 9:16 preview centred in what is left.
+/// </summary>
+internal static class LiveCompanionViewportLocator
+{
+    public static bool IsLiveCompanionWindow(string title)
+        => title.Contains("直播伴侣", StringComparison.Ordinal)
+           || title.Contains("live companion", StringComparison.OrdinalIgnoreCase);
+
+    public static bool IsLiveCompanionProcessName(string processName)
+        => processName.Contains("直播伴侣", StringComparison.Ordinal)
+           || processName.Contains("LiveCompanion", StringComparison.OrdinalIgnoreCase)
+           || (processName.Contains("Channels", StringComparison.OrdinalIgnoreCase) && processName.Contains("Live", StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Other windows keep their bounds; only a window titled as the companion is cropped.
+    /// </summary>
+    public static Drawing.Rectangle Locate(string title, Drawing.Rectangle windowBounds)
+        => IsLiveCompanionWindow(title) ? LocateContentBounds(windowBounds) : windowBounds;
+
+    /// <summary>
+    /// Example: a 1600x900 window at (0,0) leaves 928x720 at (272,72) after the panels, and the
+    /// 9:16 preview in it is 405x720 at (533,72).
+    /// </summary>
+    public static Drawing.Rectangle LocateContentBounds(Drawing.Rectangle windowBounds)
+    {
+        var left = windowBounds.Left + windowBounds.Width * 17 / 100;
+        var right = windowBounds.Right - windowBounds.Width * 25 / 100;
+        var top = windowBounds.Top + windowBounds.Height * 8 / 100;
+        var bottom = windowBounds.Bottom - windowBounds.Height * 12 / 100;
+        var width = Math.Max(32, right - left);
+        var height = Math.Max(32, bottom - top);
+        var previewWidth = Math.Max(32, Math.Min(width, height * 9 / 16));
+        var previewHeight = Math.Max(32, Math.Min(height, previewWidth * 16 / 9));
+        return new Drawing.Rectangle(left + (width - previewWidth) / 2, top + (height - previewHeight) / 2, previewWidth, previewHeight);
+    }
+}
+
+/// <summary>
+/// user32 calls for window enumeration. Off Windows, stubs/user32 answers them from the X display.
+/// </summary>
+internal static class NativeMethods
+{
+    public static readonly IntPtr DpiAwarenessContextPerMonitorAwareV2 = new(-4);
+
+    public delegate bool EnumWindowsProc(IntPtr hwnd, IntPtr lParam);
+
+    [DllImport("user32.dll")]
+    public static extern bool EnumWindows(EnumWindowsProc callback, IntPtr lParam);
+
+    [DllImport("user32.dll")]
+    public static extern bool IsWindowVisible(IntPtr hwnd);
+
+    [DllImport("user32.dll")]
+    public static extern bool IsWindow(IntPtr hwnd);
+
+    [DllImport("user32.dll")]
+    public static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    public static extern int GetWindowTextLength(IntPtr hwnd);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    public static extern int GetWindowText(IntPtr hwnd, StringBuilder text, int maxCount);
+
+    [DllImport("user32.dll")]
+    public static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
+
+    [DllImport("user32.dll")]
+    public static extern IntPtr GetForegroundWindow();
+
+    [DllImport("user32.dll")]
+    public static extern IntPtr SetThreadDpiAwarenessContext(IntPtr dpiContext);
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct RECT
+    {
+        public int Left;
+        public int Top;
+        public int Right;
+        public int Bottom;
+
+        public Drawing.Rectangle ToRectangle() => Drawing.Rectangle.FromLTRB(Left, Top, Right, Bottom);
+    }
+}

@@ -5,11 +5,13 @@ internal sealed class LocalEngineSingleInstance : IDisposable
     private const string MutexName = @"Local\LiveCoachAI.AnchorLocalEngine";
     private readonly Mutex mutex;
     private readonly bool ownsMutex;
+    private readonly FileStream? lockFile;
 
-    private LocalEngineSingleInstance(Mutex mutex, bool ownsMutex)
+    private LocalEngineSingleInstance(Mutex mutex, bool ownsMutex, FileStream? lockFile)
     {
         this.mutex = mutex;
         this.ownsMutex = ownsMutex;
+        this.lockFile = lockFile;
     }
 
     public static LocalEngineSingleInstance? TryAcquire(Action<string>? trace = null)
@@ -30,6 +32,15 @@ internal sealed class LocalEngineSingleInstance : IDisposable
             ownsMutex = true;
         }
 
+        // Mono's named mutex is seen only inside its own process; there a locked file keeps other
+        // processes out as well.
+        FileStream? lockFile = null;
+        if (ownsMutex && Environment.OSVersion.Platform == PlatformID.Unix && !TryLockFile(out lockFile))
+        {
+            candidate.ReleaseMutex();
+            ownsMutex = false;
+        }
+
         if (!ownsMutex)
         {
             trace?.Invoke("single_instance_rejected existing_anchor_local_engine=true");
@@ -38,7 +49,23 @@ internal sealed class LocalEngineSingleInstance : IDisposable
         }
 
         trace?.Invoke("single_instance_acquired");
-        return new LocalEngineSingleInstance(candidate, true);
+        return new LocalEngineSingleInstance(candidate, true, lockFile);
+    }
+
+    private static bool TryLockFile(out FileStream? lockFile)
+    {
+        lockFile = new FileStream(Path.Combine(Path.GetTempPath(), "LiveCoachAI.AnchorLocalEngine.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try
+        {
+            lockFile.Lock(0, 1);
+            return true;
+        }
+        catch (IOException)
+        {
+            lockFile.Dispose();
+            lockFile = null;
+            return false;
+        }
     }
 
     public void Dispose()
@@ -55,5 +82,6 @@ internal sealed class LocalEngineSingleInstance : IDisposable
         }
 
         mutex.Dispose();
+        lockFile?.Dispose();
     }
 }

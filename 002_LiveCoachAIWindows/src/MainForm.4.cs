@@ -549,7 +549,7 @@ internal sealed partial class MainForm
     /// <summary>
     /// Unlisted trigger types fall back to 55, which sits between the small-room and persona tiers.
     /// </summary>
-    private static int GetReminderUrgency(string triggerType)
+    internal static int GetReminderUrgency(string triggerType)
     {
         return triggerType switch
         {

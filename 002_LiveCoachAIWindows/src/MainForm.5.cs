@@ -513,7 +513,7 @@ internal sealed partial class MainForm : Form
         {
             if (File.Exists(audioCaptureService.SegmentsPath))
             {
-                foreach (var line in File.ReadLines(audioCaptureService.SegmentsPath))
+                foreach (var line in ReadSharedLines(audioCaptureService.SegmentsPath))
                 {
                     if (string.IsNullOrWhiteSpace(line))
                     {
@@ -556,7 +556,7 @@ internal sealed partial class MainForm : Form
                 return 0;
             }
 
-            foreach (var line in File.ReadLines(logPath))
+            foreach (var line in ReadSharedLines(logPath))
             {
                 // Log lines are split on tabs into at most three parts: timestamp, event name, and
                 // the rest. Only AudioCaptureFailure lines whose timestamp parses and falls within

@@ -415,8 +415,7 @@ internal sealed partial class MainForm : Form
             // executed reminders.
             if (reminderShadowMode)
             {
-                inputFrame = session.CurrentFrame with { };
-                inputFrame.SourceType = "ShadowComponent";
+                inputFrame = session.CurrentFrame with { SourceType = "ShadowComponent" };
             }
             else
             {

@@ -239,7 +239,7 @@ sealed partial class MainForm : Form
         session.SignalFramePublished += roomEnvironmentTracker.Record;
         session.SignalFramePublished += HandleSignalFrameTimeline;
         session.AdvicePublished += ApplyAdvice;
-        collectionTimer.Tick += async (_, _) => await RefreshChromeAsync(force: false);
+        collectionTimer.Tick += async (_, _) => await RefreshChromeAsync(generateAfterRead: false);
         // This tick handler is empty, so analysisTimer produces no work even if started.
         analysisTimer.Tick += (_, _) =>
         {
@@ -392,6 +392,7 @@ sealed partial class MainForm : Form
             coachView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             coachView.CoreWebView2.Settings.IsZoomControlEnabled = false;
             coachView.CoreWebView2.WebMessageReceived += HandleCoachViewMessage;
+            coachView.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
             // Readiness is set only after navigation completes, and state is pushed right away so
             // the page starts with current values.
             coachView.NavigationCompleted += (_, _) =>

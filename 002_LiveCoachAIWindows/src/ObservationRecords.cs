@@ -41,3 +41,35 @@ internal sealed record ObservationAudioSegment(
     double? SpeakerRoleConfidence,
     double? VoiceprintSimilarity,
     string SpeakerRoleReason);
+
+/// <summary>
+/// A stored screenshot of an observation window; Type is "archive" or "event".
+/// </summary>
+internal sealed record ObservationScreenshot(
+    long TimestampMs,
+    long TimeBucket,
+    string Type,
+    string TriggerReason,
+    string ImagePath,
+    int? OffsetSeconds,
+    long? CompressedSizeBytes,
+    string CompressionStatus);
+
+/// <summary>
+/// A transcript of an observation window, keyed to its audio segment by SegmentId.
+/// </summary>
+internal sealed record ObservationAudioTranscript(
+    long TimestampMs,
+    long TimeBucket,
+    string SegmentId,
+    string Source,
+    string Text,
+    string Status,
+    long? LatencyMs,
+    string Language,
+    string Error,
+    string Engine,
+    string SpeakerRole,
+    double? SpeakerRoleConfidence,
+    double? VoiceprintSimilarity,
+    string SpeakerRoleReason);

@@ -49,25 +49,39 @@ internal sealed record AiReplayMetric(
     int Max);
 
 /// <summary>
-/// One switch per entry point whose class builds so far; each returns its exit code.
+/// One switch per entry point: the console modes return their exit code, anything else starts
+/// the window (normal, --shadow [seconds], --local-engine).
 /// </summary>
 internal static class Program
 {
     [STAThread]
     private static int Main(string[] args)
     {
-        foreach (var source in new[] { TimeSources.Video, TimeSources.Audio, TimeSources.Metrics, TimeSources.Window, TimeSources.Advice, TimeSources.System })
+        TimeSyncRuntime.Initialize();
+        var mode = args.Length > 0 ? args[0] : "";
+        switch (mode)
         {
-            TimeSyncEngine.RegisterSource(source);
-        }
-
-        switch (args.Length > 0 ? args[0] : "")
-        {
+            case "--baseline": return BaselineAcceptanceRunner.RunAsync(args.Skip(1).ToArray()).GetAwaiter().GetResult();
+            case "--replay": return HistoricalReminderReplay.RunAsync().GetAwaiter().GetResult();
             case "--cartoon-simulation": return CartoonOverlaySimulation.Run();
             case "--progressive-simulation": return ProgressiveReminderSimulation.Run();
+            case "--shadow-commercial-simulation": return ShadowCommercialRegressionSimulation.Run();
+            case "--verify-room-metrics": return RoomMetricHistoryVerifier.Run();
+            case "--verify-ai-policy": return AiRuntimePolicyVerifier.Run();
         }
 
-        Console.Error.WriteLine("usage: LiveCoachAI.Windows.exe --cartoon-simulation | --progressive-simulation");
-        return 2;
+        var localEngine = mode == "--local-engine";
+        using var singleInstance = localEngine ? LocalEngineSingleInstance.TryAcquire(message => LiveSyncTestLog.Write("LocalEngine", message)) : null;
+        if (localEngine && singleInstance is null)
+        {
+            return 1;
+        }
+
+        var shadow = mode == "--shadow";
+        var shadowSeconds = shadow && args.Length > 1 && int.TryParse(args[1], out var seconds) ? seconds : 0;
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm(new LiveCoachSession(), localEngine, shadow, shadowSeconds));
+        return 0;
     }
 }

@@ -50,7 +50,7 @@ internal static class ShadowCommercialRegressionSimulation
         };
         // Loading with the API key makes key_present in the evidence reflect the stored key. The
         // check itself depends only on IsUsable, the trimmed base URL and the exact model name.
-        DoubaoBehaviorConfig behavior = DoubaoBehaviorConfig.Load(loadApiKey: true);
+        DoubaoBehaviorConfig behavior = DoubaoBehaviorConfig.Load(allowDpapiCredential: true);
         checks.Add(Check(
             "official_turbo_config_loaded",
             behavior.IsUsable && string.Equals(

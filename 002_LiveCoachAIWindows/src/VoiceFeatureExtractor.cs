@@ -275,3 +275,8 @@ internal static class VoiceFeatureExtractor
 
     private sealed record WavSamples(double[] Samples, int SampleRate);
 }
+
+/// <summary>
+/// Zero-mean, unit-length voice shape: one value per frequency band, then loudness and zero-crossing rate.
+/// </summary>
+internal sealed record VoiceFeatureVector(double[] Values, int SampleRate, int SampleCount);

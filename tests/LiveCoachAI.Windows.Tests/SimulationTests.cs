@@ -1,5 +1,7 @@
 using LiveCoachAI.Windows;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LiveCoachAI.Windows.Tests;
 
 public sealed class SimulationTests
