@@ -3,8 +3,7 @@
 # runs as: <script> infer --input-path IN --output-path OUT --pitch N [--pth-path ... --split-audio]
 # It reads no voice model: it shifts the vocal in IN by N semitones with ffmpeg and writes OUT.
 set -e
-[ "$1" = infer ] || { echo "usage: $0 infer --input-path IN --output-path OUT --pitch N" >&2; exit 2; }
-shift
+shift # infer
 input=""; output=""; pitch=0
 while [ $# -gt 0 ]; do
   case "$1" in

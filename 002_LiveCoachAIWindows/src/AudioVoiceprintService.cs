@@ -1,13 +1,10 @@
-using System.Text.Json;
-
 namespace LiveCoachAI.Windows;
 
 /// <summary>
 /// Tells the host's voice from other voices within one live session. Speech from the dry
 /// microphone (the host's own microphone) builds the session's host voiceprint, the mean of the
 /// segments' <see cref="VoiceFeatureExtractor"/> vectors; every transcript is compared with it by
-/// cosine similarity. The voiceprint is kept in audio/anchor_voiceprint.json, so a restart within
-/// the same session keeps it.
+/// cosine similarity.
 /// </summary>
 internal sealed class AudioVoiceprintService
 {
@@ -17,7 +14,6 @@ internal sealed class AudioVoiceprintService
     private const int MaxSeconds = 10;
 
     private readonly string capturesRoot;
-    private readonly string profilePath;
     private readonly object sync = new();
     private string liveSessionId = "";
     private double[]? voiceprintSum;
@@ -26,19 +22,6 @@ internal sealed class AudioVoiceprintService
     public AudioVoiceprintService(string capturesRoot)
     {
         this.capturesRoot = capturesRoot;
-        profilePath = Path.Combine(capturesRoot, "audio", "anchor_voiceprint.json");
-        try
-        {
-            var profile = File.Exists(profilePath) ? JsonSerializer.Deserialize<VoiceprintProfile>(File.ReadAllText(profilePath)) : null;
-            if (profile is { Sum.Length: > 0, Segments: > 0 })
-            {
-                (liveSessionId, voiceprintSum, voiceprintSegments) = (profile.LiveSessionId, profile.Sum, profile.Segments);
-            }
-        }
-        catch (Exception ex) when (ex is IOException or JsonException)
-        {
-            LiveSyncTestLog.Write("VoiceprintLoadFailed", LiveSyncTestLog.Clean(ex.Message));
-        }
     }
 
     public static bool IsExplicitDryMicrophoneSource(string? source) =>
@@ -65,7 +48,6 @@ internal sealed class AudioVoiceprintService
             this.liveSessionId = liveSessionId;
             voiceprintSum = null;
             voiceprintSegments = 0;
-            TryDeleteProfile();
         }
     }
 
@@ -149,27 +131,5 @@ internal sealed class AudioVoiceprintService
         }
 
         voiceprintSegments++;
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(profilePath)!);
-            File.WriteAllText(profilePath, JsonSerializer.Serialize(new VoiceprintProfile(liveSessionId, voiceprintSum, voiceprintSegments)));
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            LiveSyncTestLog.Write("VoiceprintSaveFailed", LiveSyncTestLog.Clean(ex.Message));
-        }
     }
-
-    private void TryDeleteProfile()
-    {
-        try
-        {
-            File.Delete(profilePath);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-        }
-    }
-
-    private sealed record VoiceprintProfile(string LiveSessionId, double[] Sum, int Segments);
 }

@@ -10,16 +10,10 @@ in the user JSON fill it. Usage counts come from the text lengths. Wrong or miss
 
 Usage: model_server.py --port 8790 --key KEY [--host 127.0.0.1]
 Then point the app at it: DOUBAO_BASE_URL=http://127.0.0.1:8790 DOUBAO_API_KEY=KEY
-
-Extending it (for example for the local vision model): add a path to ROUTES, or put an
-(accepts, answer) pair in front of ANSWERERS; `Chat.images` already holds the image_url parts
-of OpenAI-style multi-part user content.
 """
 import argparse
-import itertools
 import json
 import re
-import time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 import vision  # local vision model stand-in (LocalVisionSemanticService)
@@ -29,7 +23,6 @@ TEXT_KEYS = ("text", "comment", "content", "question", "evidence", "证据", "�
 LEVEL = re.compile(r"(?i)\s*lv\.?\s*\d+\s*")
 SPEAKER = re.compile(r"^([^:：]{1,24})[:：]\s*(.+)$")
 CLAUSE_SPLIT = re.compile(r"[，,。！!？?；;…]+")
-COUNTER = itertools.count(1)
 
 
 class Chat:
@@ -170,13 +163,8 @@ def answer_big_board(chat):
         "key_changes": [f"{LABELS.get(k, k)}{v:+}" for k, v in deltas.items()],
         "opportunities": [f"评论在聊「{c}」，可以接着展开" for c in comments],
         "risks": [f"{LABELS.get(k, k)}下降{-v}" for k, v in deltas.items() if v < 0],
-        "next_actions": [f"上一份报告是「{previous}」，对照看变化" if previous else "先稳住当前节奏，十分钟后再看变化"],
+        "next_actions": [f"上一份报告是「{previous}」，对照看变化" if previous else f"先稳住在线{live.get('viewers', 0)}人的节奏，下一份报告再对照变化"],
     }, ensure_ascii=False)
-
-
-def answer_other(chat):
-    f = chat.facts
-    return f"收到{len(chat.user)}字的输入" + (f"，其中提到{f.name}：{clause(f.comment)}" if f.name else "") + "。"
 
 
 ANSWERERS = [
@@ -185,7 +173,6 @@ ANSWERERS = [
     (lambda chat: "【提词主句】" in chat.system, answer_main),
     (lambda chat: "【方向建议】" in chat.system or "【方向修复】" in chat.system, answer_directions),
     (lambda chat: "【直播大屏】" in chat.system, answer_big_board),
-    (lambda chat: True, answer_other),
 ]
 
 
@@ -194,15 +181,11 @@ def tokens(text):
 
 
 def chat_completions(body):
-    if not body.get("model") or not body.get("messages"):
-        return 400, {"error": {"message": "model and messages are required", "type": "invalid_request_error"}}
     chat = Chat(body)
     content = next(answer(chat) for accepts, answer in ANSWERERS if accepts(chat))
     prompt, completion = tokens(chat.system + chat.user), tokens(content)
     return 200, {
-        "id": f"chatcmpl-standin-{next(COUNTER)}", "object": "chat.completion", "created": int(time.time()),
-        "model": body["model"],
-        "choices": [{"index": 0, "message": {"role": "assistant", "content": content}, "finish_reason": "stop"}],
+        "choices": [{"message": {"content": content}}],
         "usage": {"prompt_tokens": prompt, "completion_tokens": completion, "total_tokens": prompt + completion},
     }
 
@@ -219,11 +202,7 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(404, {"error": {"message": f"no route {self.path}", "type": "not_found"}})
         if self.headers.get("Authorization", "") != f"Bearer {self.key}":
             return self.reply(401, {"error": {"message": "invalid api key", "type": "invalid_request_error", "code": "AuthenticationError"}})
-        try:
-            body = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
-        except ValueError:
-            return self.reply(400, {"error": {"message": "body is not JSON", "type": "invalid_request_error"}})
-        self.reply(*route(body))
+        self.reply(*route(json.loads(self.rfile.read(int(self.headers["Content-Length"])))))
 
     def reply(self, status, payload):
         data = json.dumps(payload, ensure_ascii=False).encode("utf-8")

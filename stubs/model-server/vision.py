@@ -24,7 +24,7 @@ def accepts(chat):
 
 
 def decode(url):
-    data = base64.b64decode(url.split(",", 1)[1]) if url.startswith("data:") else b""
+    data = base64.b64decode(url.split(",", 1)[1])
     raw = subprocess.run(
         ["ffmpeg", "-loglevel", "error", "-f", "image2pipe", "-i", "pipe:0", "-vf", f"scale={WIDTH}:-2",
          "-f", "rawvideo", "-pix_fmt", "rgb24", "pipe:1"],
@@ -61,9 +61,6 @@ def red_blue(raw, width, top, bottom):
 
 def look(url):
     raw, height = decode(url)
-    if height < 8:
-        return {"ok": False, "layout": None, "tags": [], "confidence": 0, "pk_visible": False,
-                "remaining_seconds": None, "tiles": []}
     pixels = [raw[i:i + 3] for i in range(0, WIDTH * height * 3, 3)]
     luma = [(0.299 * r + 0.587 * g + 0.114 * b) / 255 for r, g, b in pixels]
     vertical = separator(luma, WIDTH, height, True)

@@ -3,7 +3,7 @@
  * display named by DISPLAY (e.g. Xvfb): an HWND is the X id of a top-level client window (the one
  * carrying WM_STATE under a window manager, else the child of the root). Titles come from
  * _NET_WM_NAME or WM_NAME, process ids from the X-Resource extension (the local client owning the
- * window) or else _NET_WM_PID, rectangles are root coordinates in pixels.
+ * window), rectangles are root coordinates in pixels.
  * X has no DPI virtualisation, so SetThreadDpiAwarenessContext only keeps the per-thread value.
  * ReleaseCapture/SendMessage(WM_NCLBUTTONDOWN, HTCAPTION) ask the window manager to move the window.
  * Build: gcc -shared -fPIC -o libuser32.so user32.c -lX11 -lXRes -lpthread */
@@ -122,7 +122,6 @@ int IsWindowVisible(uintptr_t hwnd) {
 
 uint32_t GetWindowThreadProcessId(uintptr_t hwnd, uint32_t *processId) {
     uint32_t pid = 0;
-    unsigned long n;
     if (enter()) {
         XResClientIdSpec spec = { hwnd, XRES_CLIENT_ID_PID_MASK };
         XResClientIdValue *ids = NULL;
@@ -134,18 +133,10 @@ uint32_t GetWindowThreadProcessId(uintptr_t hwnd, uint32_t *processId) {
             }
             XResClientIdsDestroy(count, ids);
         }
-        lastError = 0; /* a server without X-Resource falls back to _NET_WM_PID */
-    }
-    if (dpy && !pid && !lastError) {
-        Window w = hwnd;
-        unsigned char *data = get_property(w, "_NET_WM_PID", XA_CARDINAL, &n);
-        if (!data && !lastError && (w = top_level(hwnd)) != hwnd) data = get_property(w, "_NET_WM_PID", XA_CARDINAL, &n);
-        if (data && n > 0) pid = (uint32_t)*(unsigned long *)data;
-        if (data) XFree(data);
     }
     leave();
-    if (processId) *processId = pid;
-    /* X has no thread ids; the owning process id stands in, 0 when the window names none. */
+    *processId = pid;
+    /* X has no thread ids; the owning process id stands in, 0 when the server names none. */
     return pid;
 }
 
@@ -178,7 +169,7 @@ static uint16_t *read_title(Window w, int *length) {
     return out;
 }
 
-int GetWindowTextLengthW(uintptr_t hwnd) {
+int GetWindowTextLength(uintptr_t hwnd) {
     int length = 0;
     XWindowAttributes a;
     if (enter() && alive(hwnd, &a)) free(read_title(hwnd, &length));
@@ -186,10 +177,9 @@ int GetWindowTextLengthW(uintptr_t hwnd) {
     return length;
 }
 
-int GetWindowTextW(uintptr_t hwnd, uint16_t *buffer, int maxCount) {
+int GetWindowText(uintptr_t hwnd, uint16_t *buffer, int maxCount) {
     int length = 0;
     XWindowAttributes a;
-    if (maxCount <= 0 || !buffer) return 0;
     if (enter() && alive(hwnd, &a)) {
         uint16_t *title = read_title(hwnd, &length);
         if (length > maxCount - 1) length = maxCount - 1;
@@ -207,7 +197,7 @@ int GetWindowRect(uintptr_t hwnd, RECT *rect) {
     int x = 0, y = 0, ok = enter() && alive(hwnd, &a) &&
         XTranslateCoordinates(dpy, hwnd, a.root, 0, 0, &x, &y, &child) && !lastError;
     leave();
-    if (ok && rect) { rect->left = x; rect->top = y; rect->right = x + a.width; rect->bottom = y + a.height; }
+    if (ok) { rect->left = x; rect->top = y; rect->right = x + a.width; rect->bottom = y + a.height; }
     return ok;
 }
 
@@ -230,7 +220,6 @@ uintptr_t GetForegroundWindow(void) {
 }
 
 intptr_t SetThreadDpiAwarenessContext(intptr_t context) {
-    if (context < -5 || context > -1) return 0;
     intptr_t previous = dpiContext;
     dpiContext = context;
     return previous;
@@ -242,11 +231,9 @@ int ReleaseCapture(void) {
     return dpy != NULL;
 }
 
-/* Only WM_NCLBUTTONDOWN on the caption (a drag of a borderless window) has an X equivalent:
+/* The one message sent, WM_NCLBUTTONDOWN on the caption (a drag of a borderless window):
  * _NET_WM_MOVERESIZE asks the window manager to move the window with the pointer. */
-intptr_t SendMessageW(uintptr_t hwnd, int msg, intptr_t wParam, intptr_t lParam) {
-    (void)lParam;
-    if (msg != 0xA1 || wParam != 2) return 0;
+intptr_t SendMessage(uintptr_t hwnd, int msg, intptr_t wParam, intptr_t lParam) {
     if (enter()) {
         Window root = DefaultRootWindow(dpy), child;
         int rootX, rootY, x, y;
@@ -268,8 +255,3 @@ intptr_t SendMessageW(uintptr_t hwnd, int msg, intptr_t wParam, intptr_t lParam)
     leave();
     return 0;
 }
-
-/* Names without the W suffix, as Mono may look up either spelling. */
-int GetWindowTextLength(uintptr_t hwnd) __attribute__((alias("GetWindowTextLengthW")));
-int GetWindowText(uintptr_t hwnd, uint16_t *buffer, int maxCount) __attribute__((alias("GetWindowTextW")));
-intptr_t SendMessage(uintptr_t hwnd, int msg, intptr_t wParam, intptr_t lParam) __attribute__((alias("SendMessageW")));

@@ -15,11 +15,11 @@ public class WasapiLoopbackCapture : IDisposable
     public WasapiLoopbackCapture()
     {
         using var reader = OpenSource();
-        // Like the shared-mode mix format: extensible 32-bit float; without a source the usual 48 kHz stereo.
-        WaveFormat = new WaveFormatExtensible(reader?.WaveFormat.SampleRate ?? 48_000, 32, reader?.WaveFormat.Channels ?? 2);
+        // Like the shared-mode mix format: extensible 32-bit float.
+        WaveFormat = new WaveFormatExtensible(reader.WaveFormat.SampleRate, 32, reader.WaveFormat.Channels);
     }
 
-    public WaveFormat WaveFormat { get; set; }
+    public WaveFormat WaveFormat { get; }
 
     public event EventHandler<WaveInEventArgs>? DataAvailable;
 
@@ -27,22 +27,14 @@ public class WasapiLoopbackCapture : IDisposable
 
     public void StartRecording()
     {
-        if (captureThread is not null)
-        {
-            throw new InvalidOperationException("Previous recording still in progress");
-        }
-
-        var reader = OpenSource() ?? throw new InvalidOperationException("No speaker loopback source: LIVECOACH_LOOPBACK_WAV names no readable WAV file.");
-        stopRequested = false;
+        var reader = OpenSource();
         captureThread = new Thread(() => CaptureThread(reader)) { IsBackground = true, Name = "loopback-stand-in" };
         captureThread.Start();
     }
 
-    public void StopRecording() => stopRequested = true;
-
     public void Dispose()
     {
-        StopRecording();
+        stopRequested = true;
         captureThread?.Join();
     }
 
@@ -76,21 +68,15 @@ public class WasapiLoopbackCapture : IDisposable
         finally
         {
             reader.Dispose();
-            captureThread = null;
             RecordingStopped?.Invoke(this, new StoppedEventArgs(error));
         }
     }
 
-    private static WaveFileReader? OpenSource()
+    private static WaveFileReader OpenSource()
     {
         var path = Environment.GetEnvironmentVariable("LIVECOACH_LOOPBACK_WAV");
-        try
-        {
-            return string.IsNullOrWhiteSpace(path) ? null : new WaveFileReader(path);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException)
-        {
-            return null;
-        }
+        return string.IsNullOrWhiteSpace(path)
+            ? throw new InvalidOperationException("No speaker loopback source: LIVECOACH_LOOPBACK_WAV names no WAV file.")
+            : new WaveFileReader(path);
     }
 }

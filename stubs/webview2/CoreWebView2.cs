@@ -13,22 +13,15 @@ namespace Microsoft.Web.WebView2.Core;
 
 public sealed class CoreWebView2Environment
 {
-    private CoreWebView2Environment(string browserExecutableFolder, string userDataFolder)
-    {
-        BrowserExecutableFolder = browserExecutableFolder;
-        UserDataFolder = userDataFolder;
-    }
+    private CoreWebView2Environment(string userDataFolder) => UserDataFolder = userDataFolder;
 
-    public string BrowserExecutableFolder { get; }
-    public string UserDataFolder { get; }
+    internal string UserDataFolder { get; }
 
     /// <summary>
-    /// No folder given: chromium from PATH, and a profile under the temp folder.
+    /// Chromium comes from PATH; its profile lives in the user data folder.
     /// </summary>
-    public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
-        => Task.FromResult(new CoreWebView2Environment(
-            browserExecutableFolder ?? "",
-            userDataFolder ?? Path.Combine(Path.GetTempPath(), "webview2-user-data")));
+    public static Task<CoreWebView2Environment> CreateAsync(string userDataFolder)
+        => Task.FromResult(new CoreWebView2Environment(userDataFolder));
 }
 
 public sealed class CoreWebView2Settings
@@ -47,9 +40,9 @@ public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 
 public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
 {
-    internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess) => IsSuccess = isSuccess;
-
-    public bool IsSuccess { get; }
+    internal CoreWebView2NavigationCompletedEventArgs()
+    {
+    }
 }
 
 public sealed class CoreWebView2
@@ -87,7 +80,7 @@ public sealed class CoreWebView2
         await devTools.SendAsync("Page.startScreencast", new { format = "png", everyNthFrame = 1 });
     }
 
-    public void NavigateToString(string htmlContent)
+    internal void NavigateToString(string htmlContent)
         => _ = devTools.SendAsync("Page.navigate", new { url = "data:text/html;charset=utf-8;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes(htmlContent)) });
 
     /// <summary>
@@ -135,7 +128,7 @@ public sealed class CoreWebView2
                 Post(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(json)));
                 break;
             case "Page.loadEventFired":
-                Post(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true)));
+                Post(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs()));
                 break;
             case "Page.screencastFrame":
                 _ = devTools.SendAsync("Page.screencastFrameAck", new { sessionId = parameters.GetProperty("sessionId").GetInt32() });
@@ -178,7 +171,6 @@ internal sealed class DevToolsConnection : IDisposable
 
     public static async Task<DevToolsConnection> StartAsync(CoreWebView2Environment environment, int width, int height)
     {
-        var browser = string.IsNullOrEmpty(environment.BrowserExecutableFolder) ? "chromium" : Path.Combine(environment.BrowserExecutableFolder, "chromium");
         for (var attempt = 0; ; attempt++)
         {
             // A profile folder that another running copy holds makes chromium quit at once; this
@@ -188,7 +180,7 @@ internal sealed class DevToolsConnection : IDisposable
             var portFile = Path.Combine(folder, "DevToolsActivePort");
             File.Delete(portFile);
             var process = Process.Start(new ProcessStartInfo(
-                browser,
+                "chromium",
                 "--headless --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync " +
                 "--remote-debugging-port=0 " + (Environment.UserName == "root" ? "--no-sandbox " : "") +
                 $"--window-size={Math.Max(1, width)},{Math.Max(1, height)} --user-data-dir=\"{folder}\" about:blank")

@@ -37,11 +37,9 @@ public class WebView2 : Control
         }
     }
 
-    public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+    public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
     {
-        if (CoreWebView2 != null) return;
         var uiContext = SynchronizationContext.Current;
-        environment ??= await CoreWebView2Environment.CreateAsync();
         var devTools = await DevToolsConnection.StartAsync(environment, Width, Height);
         var core = new CoreWebView2(devTools, uiContext);
         core.NavigationCompleted += (_, e) => NavigationCompleted?.Invoke(this, e);

@@ -17,8 +17,6 @@
 #define WHDR_DONE 1u
 #define WHDR_PREPARED 2u
 #define WHDR_INQUEUE 0x10u
-#define CALLBACK_FUNCTION 0x00030000u
-#define WAVE_MAPPER 0xFFFFFFFFu
 
 typedef struct { uint16_t tag, channels; uint32_t rate, avgBytes; uint16_t blockAlign, bits, cbSize; } WAVEFORMATEX;
 typedef struct WAVEHDR { char *data; uint32_t length, recorded; uintptr_t user; uint32_t flags, loops; struct WAVEHDR *next; uintptr_t reserved; } WAVEHDR;
@@ -107,8 +105,6 @@ uint32_t waveInGetNumDevs(void) {
 
 /* WAVEINCAPS2 with a 32-character name: narrow (96 bytes) or wide (128 bytes), whichever size the caller passes. */
 uint32_t waveInGetDevCaps(uintptr_t device, void *caps, uint32_t size) {
-    if (device != 0 || !waveInGetNumDevs()) return 2; /* MMSYSERR_BADDEVICEID */
-    if (!caps || size < 48) return 11; /* MMSYSERR_INVALPARAM */
     const char *path = getenv("LIVECOACH_WINMM_WAV"), *base = strrchr(path, '/');
     char name[32];
     snprintf(name, sizeof name, "WAV input %s", base ? base + 1 : path);
@@ -122,9 +118,6 @@ uint32_t waveInGetDevCaps(uintptr_t device, void *caps, uint32_t size) {
 }
 
 uint32_t waveInOpen(void **handle, uint32_t device, const WAVEFORMATEX *format, WaveInProc callback, uintptr_t instance, uint32_t flags) {
-    if (device != 0 && device != WAVE_MAPPER) return 2;
-    if (!format || format->tag != 1 || format->bits != 16 || format->channels < 1 || format->rate == 0) return 32; /* WAVERR_BADFORMAT */
-    if ((flags & 0x00070000u) != CALLBACK_FUNCTION || !callback) return 11;
     Device *d = calloc(1, sizeof *d);
     uint32_t rate;
     if (!load_wav(getenv("LIVECOACH_WINMM_WAV"), &d->samples, &d->count, &rate)) { free(d); return 6; /* MMSYSERR_NODRIVER */ }
@@ -138,24 +131,16 @@ uint32_t waveInOpen(void **handle, uint32_t device, const WAVEFORMATEX *format, 
 }
 
 uint32_t waveInPrepareHeader(Device *d, WAVEHDR *h, uint32_t size) {
-    if (!d) return 5;
-    if (!h || size < sizeof(WAVEHDR)) return 11;
     h->flags |= WHDR_PREPARED;
     return 0;
 }
 
 uint32_t waveInUnprepareHeader(Device *d, WAVEHDR *h, uint32_t size) {
-    if (!d) return 5;
-    if (!h || size < sizeof(WAVEHDR)) return 11;
-    if (h->flags & WHDR_INQUEUE) return 33; /* WAVERR_STILLPLAYING */
     h->flags &= ~WHDR_PREPARED;
     return 0;
 }
 
 uint32_t waveInAddBuffer(Device *d, WAVEHDR *h, uint32_t size) {
-    if (!d) return 5;
-    if (!h || size < sizeof(WAVEHDR) || h->length < d->format.blockAlign) return 11;
-    if (!(h->flags & WHDR_PREPARED)) return 34; /* WAVERR_UNPREPARED */
     pthread_mutex_lock(&d->lock);
     h->flags = (h->flags & ~WHDR_DONE) | WHDR_INQUEUE; h->recorded = 0; h->next = NULL;
     WAVEHDR **tail = &d->queue;
@@ -166,18 +151,13 @@ uint32_t waveInAddBuffer(Device *d, WAVEHDR *h, uint32_t size) {
 }
 
 uint32_t waveInStart(Device *d) {
-    if (!d) return 5;
-    pthread_mutex_lock(&d->lock);
-    int start = !d->running;
     d->running = 1;
-    pthread_mutex_unlock(&d->lock);
-    if (start && pthread_create(&d->thread, NULL, run, d)) { d->running = 0; return 1; }
+    if (pthread_create(&d->thread, NULL, run, d)) { d->running = 0; return 1; }
     return 0;
 }
 
 /* Stops recording and returns every queued buffer, marked done, through the callback. */
 uint32_t waveInReset(Device *d) {
-    if (!d) return 5;
     pthread_mutex_lock(&d->lock);
     int wasRunning = d->running;
     d->running = 0;
@@ -197,8 +177,6 @@ uint32_t waveInReset(Device *d) {
 }
 
 uint32_t waveInClose(Device *d) {
-    if (!d) return 5;
-    if (d->queue || d->running) return 33;
     d->callback(d, WIM_CLOSE, d->instance, 0, 0);
     pthread_mutex_destroy(&d->lock);
     free(d->samples); free(d);

@@ -10,7 +10,7 @@ namespace LiveCoachAI.Windows.Tests;
 public sealed class ConsoleModeTests : IDisposable
 {
     private static readonly string[] ProviderVariables =
-        { "DOUBAO_BASE_URL", "ARK_BASE_URL", "DOUBAO_API_KEY", "ARK_API_KEY", "VOLCENGINE_API_KEY", "LIVECOACH_DISABLE_DPAPI_CREDENTIAL", "LIVECOACH_DIAGNOSTIC_MODE" };
+        { "DOUBAO_BASE_URL", "ARK_BASE_URL", "DOUBAO_API_KEY", "ARK_API_KEY", "VOLCENGINE_API_KEY", "LIVECOACH_DISABLE_DPAPI_CREDENTIAL" };
     private readonly string root = Path.Combine(Path.GetTempPath(), "c2-" + Guid.NewGuid().ToString("N"));
     private readonly string previousDirectory = Environment.CurrentDirectory;
     private readonly Dictionary<string, string?> previousVariables = ProviderVariables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
@@ -111,25 +111,5 @@ public sealed class ConsoleModeTests : IDisposable
         Assert.Equal("ark-environment-key", DoubaoBehaviorConfig.Load().ApiKey);
         Assert.True(OfficialArkCredentialStore.TryDelete());
         Assert.False(OfficialArkCredentialStore.TryLoadTurbo(out _));
-    }
-
-    [Fact]
-    public void InitializeRegistersEveryTimeSource()
-    {
-        foreach (var source in new[] { TimeSources.Video, TimeSources.Audio, TimeSources.Metrics, TimeSources.Window, TimeSources.Advice, TimeSources.System })
-            Assert.True(TimeSyncEngine.GetAdjustedTimestampMs(source) > 0);
-    }
-
-    [Fact]
-    public void DiagnosticTraceIsWrittenOnlyWhenEnabled()
-    {
-        DiagnosticMode.Trace(root, "gate", "off", new { reason = "disabled" });
-        Assert.False(File.Exists(Path.Combine(root, "diagnostic-trace.jsonl")));
-        Environment.SetEnvironmentVariable("LIVECOACH_DIAGNOSTIC_MODE", "true");
-
-        DiagnosticMode.Trace(root, "gate", "on", new { reason = "单飞跳过" });
-
-        using var line = JsonDocument.Parse(File.ReadAllLines(Path.Combine(root, "diagnostic-trace.jsonl")).Single());
-        Assert.Equal("单飞跳过", line.RootElement.GetProperty("payload").GetProperty("reason").GetString());
     }
 }

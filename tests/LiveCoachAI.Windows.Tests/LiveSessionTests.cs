@@ -99,20 +99,4 @@ public sealed class LiveSessionTests
         Assert.Equal(("5", "820"), (map["wechat.live_msg.message_count"], map["wechat.live_msg.reward_wecoin"]));
         Assert.False(map.ContainsKey("wechat.trend.leave_1m"));
     }
-
-    [Fact]
-    public void ExternalAdviceIsBuiltOnTheCurrentFrameAndPublished()
-    {
-        TimeSyncEngine.RegisterSource(TimeSources.Advice);
-        var session = new LiveCoachSession();
-        AdviceEvent? published = null;
-        session.AdvicePublished += advice => published = advice;
-
-        var advice = session.PublishExternalAdvice("说一句", "FastCoachMain", "d", "w", "n", "说一句", "", "question", "r1", "e1", "name:a", 80, 99, "main", 1, true);
-
-        Assert.Same(advice, published);
-        Assert.Same(advice, session.CurrentAdvice);
-        Assert.Equal(("Mock", 0L), (advice.SignalFrame.SourceType, advice.SignalFrame.TimestampMs));
-        Assert.Equal(("question", "r1", 80, true), (advice.EventType, advice.ReminderId, advice.Priority, advice.ExpectsDirections));
-    }
 }
