@@ -99,19 +99,23 @@ internal sealed class AiInputBuilder
             .GroupBy(item => item.Content)
             .Select(group => group.First())
             .ToList();
-        var screenshots = window.Screenshots.Select(shot => new AiScreenshotInput(
-            shot.TimestampMs,
-            shot.Type,
-            shot.TriggerReason,
-            shot.ImagePath,
-            shot.OffsetSeconds,
-            shot.CompressedSizeBytes is { } bytes ? Math.Round(bytes / 1024d, 1) : null,
-            shot.CompressedSizeBytes,
-            shot.CompressionStatus,
-            NearestHeartbeat(window, shot.TimestampMs)?.MotionLevel,
-            NearestHeartbeat(window, shot.TimestampMs)?.Brightness,
-            NearestHeartbeat(window, shot.TimestampMs)?.IsFrozen,
-            NearestHeartbeat(window, shot.TimestampMs)?.CaptureQuality ?? "")).ToList();
+        var screenshots = window.Screenshots.Select(shot =>
+        {
+            var beat = window.Heartbeats.OrderBy(item => Math.Abs(item.TimestampMs - shot.TimestampMs)).FirstOrDefault();
+            return new AiScreenshotInput(
+                shot.TimestampMs,
+                shot.Type,
+                shot.TriggerReason,
+                shot.ImagePath,
+                shot.OffsetSeconds,
+                shot.CompressedSizeBytes is { } bytes ? Math.Round(bytes / 1024d, 1) : null,
+                shot.CompressedSizeBytes,
+                shot.CompressionStatus,
+                beat?.MotionLevel,
+                beat?.Brightness,
+                beat?.IsFrozen,
+                beat?.CaptureQuality ?? "");
+        }).ToList();
         var transcriptText = string.Join("\n", audio.Select(item => item.TranscriptText).Where(text => !string.IsNullOrWhiteSpace(text)));
         return new AiAnalysisInput(
             InputIdOf(window),
@@ -147,9 +151,6 @@ internal sealed class AiInputBuilder
             screenshots,
             vision);
     }
-
-    private static ObservationHeartbeat? NearestHeartbeat(ObservationWindowRecord window, long timestampMs)
-        => window.Heartbeats.OrderBy(beat => Math.Abs(beat.TimestampMs - timestampMs)).FirstOrDefault();
 
     private static AiLiveMetricsInput BuildLiveMetrics(ObservationSignalFrame? frame)
     {
@@ -290,25 +291,13 @@ internal sealed class AiInputBuilder
             Delta(atMoment, last, frame => frame.GiftCount));
     }
 
+    /// <summary>
+    /// A line cut short by a crash is left out.
+    /// </summary>
     private static IEnumerable<T> ReadLines<T>(string path) where T : class
-    {
-        if (!File.Exists(path)) yield break;
-        foreach (var line in File.ReadAllLines(path))
-        {
-            if (string.IsNullOrWhiteSpace(line)) continue;
-            T? item;
-            try
-            {
-                item = JsonSerializer.Deserialize<T>(line, CaptureStorage.JsonOptions);
-            }
-            catch (JsonException)
-            {
-                // A line cut short by a crash is left out.
-                continue;
-            }
-            if (item is not null) yield return item;
-        }
-    }
+        => File.Exists(path)
+            ? File.ReadAllLines(path).Where(line => !string.IsNullOrWhiteSpace(line)).Select(ObservationWindowBuilder.Parse<T>).OfType<T>()
+            : Enumerable.Empty<T>();
 
     private sealed record InputIdOnly(string InputId);
 

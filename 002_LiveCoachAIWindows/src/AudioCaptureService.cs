@@ -9,7 +9,7 @@ internal sealed class AudioCaptureService : IDisposable
 {
     internal const string SourceName = "microphone_dry";
 
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
@@ -615,6 +615,14 @@ internal sealed class AudioCaptureService : IDisposable
     }
 
     private AudioFeatureSnapshot CalculateCurrentFeaturesLocked()
+        => CalculateFeatures(currentSegmentSamples, currentSegmentSumSquares, currentSegmentPeak, currentSegmentSilentSamples, currentSegmentClippedSamples);
+
+    internal static AudioFeatureSnapshot CalculateFeatures(
+        long currentSegmentSamples,
+        double currentSegmentSumSquares,
+        double currentSegmentPeak,
+        long currentSegmentSilentSamples,
+        long currentSegmentClippedSamples)
     {
         if (currentSegmentSamples <= 0)
         {
@@ -635,7 +643,7 @@ internal sealed class AudioCaptureService : IDisposable
             captureQuality);
     }
 
-    internal static string ClassifyCaptureQuality(double rmsVolume, double silenceRatio, double clippingRatio)
+    private static string ClassifyCaptureQuality(double rmsVolume, double silenceRatio, double clippingRatio)
     {
         // The checks run in a fixed order. Silence wins over clipping, and clipping wins over low
         // volume. A clip that is 96% silent is "silence" even if it also clips.
@@ -800,7 +808,7 @@ internal sealed class AudioCaptureService : IDisposable
         writer.Write((uint)dataBytes);
     }
 
-    internal static double RoundMetric(double value)
+    private static double RoundMetric(double value)
     {
         return Math.Round(value, 6, MidpointRounding.AwayFromZero);
     }

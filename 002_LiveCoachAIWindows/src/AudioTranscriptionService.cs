@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace LiveCoachAI.Windows;
@@ -18,8 +17,6 @@ internal interface IAudioTranscriber
 /// </summary>
 internal sealed class AudioTranscriptionService : IDisposable
 {
-    private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-
     private readonly string capturesRoot;
     private readonly string transcriptsPath;
     private readonly IAudioTranscriber transcriber;
@@ -91,7 +88,7 @@ internal sealed class AudioTranscriptionService : IDisposable
         result = AudioTranscriptionQualityGate.Sanitize(result, out var filterReason);
         var record = AudioTranscriptRecord.FromSegment(segment, result, TimeSyncEngine.GetAdjustedTimestampMs("audio"));
         Directory.CreateDirectory(Path.GetDirectoryName(transcriptsPath)!);
-        File.AppendAllText(transcriptsPath, JsonSerializer.Serialize(record, JsonOptions) + Environment.NewLine);
+        File.AppendAllText(transcriptsPath, JsonSerializer.Serialize(record, AudioCaptureService.JsonOptions) + Environment.NewLine);
         LiveSyncTestLog.Write(
             "AudioTranscriptRecorded",
             $"source={record.Source} segment={LiveSyncTestLog.Clean(record.SegmentId)} status={record.TranscriptStatus} engine={record.TranscriptEngine} latencyMs={record.TranscriptLatencyMs} gate={gateReason} filter={filterReason} error={LiveSyncTestLog.Clean(record.TranscriptError)} text={LiveSyncTestLog.Clean(record.TranscriptText)}");

@@ -113,8 +113,8 @@ internal sealed partial class FastCoachAnalyzer
     }
 
     /// <summary>
-    /// A part bounded by its own timeout. With escalation allowed, a part that failed early gets one
-    /// more attempt inside the time that is left.
+    /// A part bounded by its own timeout. Every caller passes allowFlashEscalation false, so a
+    /// failed part is not sent again here.
     /// </summary>
     private static async Task<FastAdvicePartResult> SendAdvicePartWithPolicyAsync(
         DoubaoBehaviorConfig config,
@@ -127,22 +127,9 @@ internal sealed partial class FastCoachAnalyzer
         bool allowFlashEscalation,
         CancellationToken cancellationToken)
     {
-        var started = TimeSyncEngine.GetMonotonicRawMs();
         using var attempt = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         attempt.CancelAfter(timeoutMs);
-        var result = await SendAdvicePartAsync(config, partName, systemPrompt, userContextJson, maxOutputTokens, temperature, attempt.Token);
-        var remainingMs = timeoutMs - (int)(TimeSyncEngine.GetMonotonicRawMs() - started);
-        if (!allowFlashEscalation || result.Success || cancellationToken.IsCancellationRequested || remainingMs < 300)
-        {
-            return result;
-        }
-
-        using var escalation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        escalation.CancelAfter(remainingMs);
-        var escalated = await SendAdvicePartAsync(config, partName, systemPrompt, userContextJson, maxOutputTokens, temperature, escalation.Token);
-        return escalated.Success
-            ? escalated with { LatencyMs = TimeSyncEngine.GetMonotonicRawMs() - started }
-            : result;
+        return await SendAdvicePartAsync(config, partName, systemPrompt, userContextJson, maxOutputTokens, temperature, attempt.Token);
     }
 
     /// <summary>
@@ -159,8 +146,8 @@ internal sealed partial class FastCoachAnalyzer
     {
         using var budget = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         budget.CancelAfter(timeoutMs);
-        Task<FastAdvicePartResult> Send() => ObservePartTaskAsync(SendAdvicePartAsync(
-            config, "auxiliary", systemPrompt, auxiliaryContextJson, AuxiliaryMaxOutputTokens, 0.5, budget.Token));
+        Task<FastAdvicePartResult> Send() => SendAdvicePartAsync(
+            config, "auxiliary", systemPrompt, auxiliaryContextJson, AuxiliaryMaxOutputTokens, 0.5, budget.Token);
         bool Usable(FastAdvicePartResult result) => result.Success
             && ReminderPresentationPolicy.HasCompleteDirections(ParseAuxiliaryAdvice(result.Content, decisionCard).Directions);
 
@@ -227,8 +214,8 @@ internal sealed partial class FastCoachAnalyzer
         if (config.IsUsable && opportunity.ShouldGenerateOptionalLine)
         {
             var timeoutMs = Math.Max(1000, ReadRequestTimeoutMs("LIVECOACH_MAIN_TIMEOUT_MS", DefaultMainRequestTimeoutMs, 2000, DefaultMainRequestTimeoutMs) - MainPublishReserveMs);
-            modelResult = await ObservePartTaskAsync(SendAdvicePartWithPolicyAsync(
-                config, "main", BuildMainReminderSystemPrompt(decisionCard), mainContextJson, 96, 0.62, timeoutMs, false, cancellationToken));
+            modelResult = await SendAdvicePartWithPolicyAsync(
+                config, "main", BuildMainReminderSystemPrompt(decisionCard), mainContextJson, 96, 0.62, timeoutMs, false, cancellationToken);
             if (TryGetUsableMainCandidate(modelResult, decisionCard, out var candidate)
                 && !TryGetCoreCircleFormViolation(candidate, decisionCard, out _))
             {

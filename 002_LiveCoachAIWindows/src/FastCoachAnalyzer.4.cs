@@ -6,7 +6,6 @@ namespace LiveCoachAI.Windows;
 internal sealed partial class FastCoachAnalyzer
 {
     private const double RepetitionThreshold = 0.72;
-    private const string MissingLineMarker = "main_parse_error: missing_teleprompter_line";
 
     private const string SharedRules =
         "只用输入里的事实，数字照抄，不推断PK胜负；不说等级和贡献热度，不把关系猜测当事实；"
@@ -90,7 +89,7 @@ internal sealed partial class FastCoachAnalyzer
         line = CleanLine(root is { } value && value.TryGetProperty("teleprompter_line", out var item) && item.ValueKind == JsonValueKind.String
             ? item.GetString()
             : null);
-        formatReason = line.Length == 0 ? MissingLineMarker : line.Length > 90 ? "main_parse_error: line_too_long" : "";
+        formatReason = line.Length == 0 ? "main_parse_error: missing_teleprompter_line" : line.Length > 90 ? "main_parse_error: line_too_long" : "";
         if (formatReason.Length > 0)
         {
             line = "";
@@ -145,7 +144,7 @@ internal sealed partial class FastCoachAnalyzer
             : line.Trim().Length < 4 ? "response:too_short"
             : card.EventType == "viewer_attention_boundary" && facts.Names.FirstOrDefault(name => line.Contains(name, StringComparison.Ordinal)) is { } named
                 ? "response:boundary_named:" + named
-            : GetQuestionAnswerMode(card) == "known_fact" && facts.AvailableFacts.Length > 1 && Similarity(line, facts.AvailableFacts) == 0
+            : GetQuestionAnswerMode(card) == "known_fact" && card.AvailableFacts.Length > 1 && Similarity(line, card.AvailableFacts) == 0
                 ? "response:known_fact_unused"
             : GetQuestionAnswerMode(card) == "open_boundary"
               && !Regex.IsMatch(line, "不确定|说不准|不知道|不好说|没法|[?？]|你觉得|你们觉得|你呢")
@@ -161,7 +160,7 @@ internal sealed partial class FastCoachAnalyzer
     private static bool TryGetCoreCircleFormViolation(string line, ReminderDecisionCard card, out string reason)
     {
         reason = "";
-        var circle = FactsOf(card).Decision?.CoreAudienceCircle;
+        var circle = card.Decision.CoreAudienceCircle;
         if (string.IsNullOrWhiteSpace(line) || card.EventType != "core_audience_circle_active" || circle == null)
         {
             return false;
@@ -243,10 +242,7 @@ internal sealed partial class FastCoachAnalyzer
     private static string BuildLegacyExpressionSkeleton(string line)
         => NumberPattern.Replace(Regex.Replace(line ?? "", @"[\p{P}\p{S}\s]", ""), "#");
 
-    private static string GetQuestionAnswerMode(ReminderDecisionCard card)
-        => FactsOf(card).QuestionMode is ("known_fact" or "current_preference" or "general_explanation" or "open_boundary") and var mode
-            ? mode
-            : "";
+    private static string GetQuestionAnswerMode(ReminderDecisionCard card) => card.QuestionMode;
 
     private static bool ShouldUseHighRiskMainCompetition(string eventType) => HighRiskEvents.Contains(eventType);
 
@@ -279,7 +275,7 @@ internal sealed partial class FastCoachAnalyzer
 
     private static string BuildCoreCircleSafeFallback(ReminderDecisionCard card)
     {
-        var evidence = FactsOf(card).Decision?.CoreAudienceCircle?.Members
+        var evidence = card.Decision.CoreAudienceCircle?.Members
             .SelectMany(member => member.RecentEvidence)
             .Select(item => Trim(Regex.Replace(item, @"^[^:：]{1,20}[:：]\s*", ""), 16))
             .LastOrDefault(item => item.Length >= 2 && !TryGetFactBoundaryViolation(item, card, out _));
@@ -342,7 +338,7 @@ internal sealed partial class FastCoachAnalyzer
         return a.Count + b.Count == 0 ? 0 : 2.0 * a.Count(b.Contains) / (a.Count + b.Count);
     }
 
-    private static JsonElement? TryParseObject(string? content)
+    internal static JsonElement? TryParseObject(string? content)
     {
         var text = content ?? "";
         var start = text.IndexOf('{');

@@ -382,7 +382,7 @@ internal sealed class HighValueSceneGate
                     0, reporters.Length, false, context, EventTimestampMs: latest.TimestampMs ?? now));
             }
         }
-        AddFailure("audio_failure", AudioWords, Flag(frame, "audio.has_input") == false || Flag(frame, "audio.silent_too_long") == true);
+        AddFailure("audio_failure", AudioWords, Flag(frame, SignalMetadata.HasAudioInput) == false || Flag(frame, SignalMetadata.SilentTooLong) == true);
         AddFailure("visual_failure", VisualWords, false);
 
         foreach (var comment in direct)

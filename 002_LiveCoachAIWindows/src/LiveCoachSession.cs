@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Globalization;
-using System.Net.Http.Headers;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -108,28 +107,21 @@ internal sealed class LiveCoachSession
                 heat = Get(SignalMetadata.MetricHeat),
                 recent_comments = frame.CommentList.TakeLast(8).ToArray()
             };
-            var body = new
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            var reply = await FastCoachAnalyzer.SendChatAsync(
+                config,
+                config.Model,
+                "【提词主句】你是直播教练。只根据用户给出的直播间数据，为主播写一句可以直接说出口的话（不超过90字），不提观众等级和贡献。只输出 JSON：{\"diagnosis\":\"当前直播间\",\"why_it_matters\":\"观众感受与可能收益\",\"next_move\":\"执行情绪\",\"teleprompter_line\":\"话术\"}",
+                JsonSerializer.Serialize(facts),
+                160,
+                0.6,
+                timeout.Token);
+            if (!reply.Success)
             {
-                model = config.Model,
-                messages = new object[]
-                {
-                    new { role = "system", content = "【提词主句】你是直播教练。只根据用户给出的直播间数据，为主播写一句可以直接说出口的话（不超过90字），不提观众等级和贡献。只输出 JSON：{\"diagnosis\":\"当前直播间\",\"why_it_matters\":\"观众感受与可能收益\",\"next_move\":\"执行情绪\",\"teleprompter_line\":\"话术\"}" },
-                    new { role = "user", content = JsonSerializer.Serialize(facts) }
-                },
-                max_tokens = 160,
-                temperature = 0.6,
-                thinking = new { type = "disabled" }
-            };
-            var endpoint = new Uri(config.BaseUrl.TrimEnd('/') + "/chat/completions");
-            using var request = new HttpRequestMessage(HttpMethod.Post, endpoint)
-            {
-                Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")
-            };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", config.ApiKey);
-            using var response = await AnalysisHttpClientFactory.GetForTarget(endpoint, TimeSpan.FromSeconds(20)).SendAsync(request);
-            response.EnsureSuccessStatusCode();
-            using var reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-            var content = reply.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() ?? "";
+                throw new InvalidOperationException($"model call failed: {reply.Status} {reply.Error}");
+            }
+
+            var content = reply.Content;
             var start = content.IndexOf('{');
             using var advice = JsonDocument.Parse(start < 0 ? content : content.Substring(start, content.LastIndexOf('}') - start + 1));
             string Field(string name) => advice.RootElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()!.Trim() : "";

@@ -117,7 +117,7 @@ internal sealed class ObservationWindowBuilder : IDisposable
         return lines;
     }
 
-    private static T? Parse<T>(string line) where T : class
+    internal static T? Parse<T>(string line) where T : class
     {
         try
         {

@@ -8,9 +8,6 @@ namespace LiveCoachAI.Windows;
 /// </summary>
 internal sealed class ReminderDecisionCard
 {
-    private readonly HighValueSceneGateDecision decision;
-    private readonly string questionMode;
-    private readonly string availableFacts;
     private readonly string sceneLabel;
     private readonly string roomHint;
     private readonly string anchorText;
@@ -21,27 +18,30 @@ internal sealed class ReminderDecisionCard
     public ReminderDecisionCard(HighValueSceneGateDecision decision, string eventLabel, string whyNow, string questionMode, string availableFacts,
         string sceneLabel, string roomHint, string anchorText)
     {
-        this.decision = decision;
+        Decision = decision;
         EventLabel = eventLabel;
         WhyNow = whyNow;
-        this.questionMode = questionMode;
-        this.availableFacts = availableFacts;
+        QuestionMode = questionMode;
+        AvailableFacts = availableFacts;
         this.sceneLabel = sceneLabel;
         this.roomHint = roomHint;
         this.anchorText = anchorText;
     }
 
-    public string EventType => decision.TriggerType;
+    public string EventType => Decision.TriggerType;
     public string EventLabel { get; }
     public string WhyNow { get; }
-    public ReminderOpportunityAssessment? OpportunityAssessment => decision.OpportunityAssessment;
+    public HighValueSceneGateDecision Decision { get; }
+    public string QuestionMode { get; }
+    public string AvailableFacts { get; }
+    public ReminderOpportunityAssessment? OpportunityAssessment => Decision.OpportunityAssessment;
 
     /// <summary>
     /// Empty values are left out. A masked viewer name is never given to the model.
     /// </summary>
     public object ToMainPromptPayload(IReadOnlyList<RecentReminderReference>? recentReminders = null, IReadOnlyList<string>? crossSessionExpressionSkeletons = null)
     {
-        var d = decision;
+        var d = Decision;
         var evidence = d.ContextComments ?? [];
         var action = d.RelationshipAction;
         var payload = new Dictionary<string, object?>
@@ -52,9 +52,9 @@ internal sealed class ReminderDecisionCard
             ["scene"] = sceneLabel,
             ["target_name"] = CommercialSignalClassifier.IsMaskedUserName(d.TargetName) ? "" : d.TargetName,
             ["audience_text"] = d.TargetText,
-            ["question_mode"] = questionMode,
-            ["question_text"] = questionMode.Length > 0 ? d.TargetText : "",
-            ["available_facts"] = availableFacts,
+            ["question_mode"] = QuestionMode,
+            ["question_text"] = QuestionMode.Length > 0 ? d.TargetText : "",
+            ["available_facts"] = AvailableFacts,
             ["anchor_recent_speech"] = anchorText,
             ["room_hint"] = roomHint,
             ["recent_comments"] = evidence.Count > 0 ? evidence.TakeLast(6).ToArray() : null,
@@ -90,11 +90,11 @@ internal sealed class ReminderDecisionCard
             ["event_type"] = EventType,
             ["event_label"] = EventLabel,
             ["scene"] = sceneLabel,
-            ["audience_text"] = decision.TargetText,
-            ["question_mode"] = questionMode,
-            ["available_facts"] = availableFacts,
-            ["relationship_mode"] = decision.RelationshipAction?.ConversationMode,
-            ["cannot_do"] = decision.RelationshipAction?.CurrentCannotDo ?? "不编造没有发生的事实",
+            ["audience_text"] = Decision.TargetText,
+            ["question_mode"] = QuestionMode,
+            ["available_facts"] = AvailableFacts,
+            ["relationship_mode"] = Decision.RelationshipAction?.ConversationMode,
+            ["cannot_do"] = Decision.RelationshipAction?.CurrentCannotDo ?? "不编造没有发生的事实",
             ["direction_types"] = new[] { "person_to_room", "one_to_one", "return_to_main" },
         };
         return payload.Where(item => item.Value is not null and not "").ToDictionary(item => item.Key, item => item.Value);

@@ -1,4 +1,3 @@
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using NAudio.Wave;
 
@@ -12,8 +11,6 @@ namespace LiveCoachAI.Windows;
 internal sealed class SpeakerLoopbackAudioCaptureService : IDisposable
 {
     internal const string SourceName = "speaker_loopback";
-
-    private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private readonly string capturesRoot;
     private readonly string audioDirectory;
@@ -212,9 +209,7 @@ internal sealed class SpeakerLoopbackAudioCaptureService : IDisposable
         {
             writer.Dispose();
             var durationMs = segmentSamples * 1000L / Math.Max(1, sampleRate);
-            var rms = Math.Sqrt(sumSquares / Math.Max(1, segmentSamples));
-            var silenceRatio = segmentSamples > 0 ? (double)silentSamples / segmentSamples : 1;
-            var clippingRatio = segmentSamples > 0 ? (double)clippedSamples / segmentSamples : 0;
+            var features = AudioCaptureService.CalculateFeatures(segmentSamples, sumSquares, peak, silentSamples, clippedSamples);
             var record = new AudioSegmentRecord
             {
                 Source = SourceName,
@@ -225,13 +220,13 @@ internal sealed class SpeakerLoopbackAudioCaptureService : IDisposable
                 SampleRate = sampleRate,
                 Channels = 1,
                 BitsPerSample = 16,
-                RmsVolume = AudioCaptureService.RoundMetric(rms),
-                PeakVolume = AudioCaptureService.RoundMetric(peak),
-                SilenceRatio = AudioCaptureService.RoundMetric(silenceRatio),
-                ClippingRatio = AudioCaptureService.RoundMetric(clippingRatio),
-                CaptureQuality = segmentSamples > 0 ? AudioCaptureService.ClassifyCaptureQuality(rms, silenceRatio, clippingRatio) : "silence",
+                RmsVolume = features.RmsVolume,
+                PeakVolume = features.PeakVolume,
+                SilenceRatio = features.SilenceRatio,
+                ClippingRatio = features.ClippingRatio,
+                CaptureQuality = features.CaptureQuality,
             };
-            File.AppendAllText(segmentsPath, JsonSerializer.Serialize(record, JsonOptions) + Environment.NewLine);
+            File.AppendAllText(segmentsPath, JsonSerializer.Serialize(record, AudioCaptureService.JsonOptions) + Environment.NewLine);
             SegmentRecorded?.Invoke(record);
             LiveSyncTestLog.Write(
                 "AudioSegmentSaved",

@@ -181,10 +181,14 @@ internal sealed class WeChatDashboardApiProbe
 
         if (target == typeof(WeChatComparisonMetric))
         {
+            if (!fields.TryGetValue(name, out var element) || element.ValueKind != JsonValueKind.Object)
+            {
+                return null;
+            }
+
             var metric = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
-            return fields.TryGetValue(name, out var element) && element.ValueKind == JsonValueKind.Object
-                ? Build(target, Collected(element, metric))
-                : null;
+            Collect(element, metric);
+            return Build(target, metric);
         }
 
         if (target == typeof(WeChatDashboardOverview) || target == typeof(WeChatTrendSnapshot) || target == typeof(WeChatLiveMessageSnapshot))
@@ -196,12 +200,6 @@ internal sealed class WeChatDashboardApiProbe
         return fields.TryGetValue(name, out var value) || fields.TryGetValue(Regex.Replace(name, "(raw|float)$", ""), out value)
             ? Scalar(value, target)
             : null;
-    }
-
-    private static Dictionary<string, JsonElement> Collected(JsonElement element, Dictionary<string, JsonElement> fields)
-    {
-        Collect(element, fields);
-        return fields;
     }
 
     /// <summary>Builds a positional record from its constructor's parameter names; null when no value was found.</summary>

@@ -27,7 +27,7 @@ namespace LiveCoachAI.Windows
         private readonly object sync = new object();
         private readonly WeChatDashboardApiProbe probe = new WeChatDashboardApiProbe();
         private Task? refreshTask;
-        private WeChatDashboardSnapshot? latestSnapshot;
+        private WeChatDashboardSnapshot latestSnapshot;
         private long? lastAttemptMs;
         private long? lastSuccessMs;
         private int lastEndpointCount;
@@ -36,7 +36,7 @@ namespace LiveCoachAI.Windows
         private static readonly TimeSpan RefreshInterval = TimeSpan.FromSeconds(15);
         private static readonly TimeSpan CaptureDuration = TimeSpan.FromSeconds(12);
 
-        public WeChatDashboardSnapshot? GetLatestOrStartRefresh()
+        public WeChatDashboardSnapshot GetLatestOrStartRefresh()
         {
             lock (sync)
             {

@@ -45,7 +45,7 @@ internal sealed class RelayStateStore
         this.path = path;
         this.snapshots = snapshots;
         this.signals = signals;
-        var directory = Path.GetDirectoryName(Path.GetFullPath(path)) ?? AppContext.BaseDirectory;
+        var directory = Path.GetDirectoryName(path) ?? AppContext.BaseDirectory;
         // Signals sit beside the advice file with "-signals" appended to its base name, for
         // example state.json gives state-signals.json; LoadSignals must derive the same name or
         // restarts lose signals.
@@ -84,7 +84,7 @@ internal sealed class RelayStateStore
     {
         try
         {
-            var directory = Path.GetDirectoryName(Path.GetFullPath(statePath)) ?? AppContext.BaseDirectory;
+            var directory = Path.GetDirectoryName(statePath) ?? AppContext.BaseDirectory;
             var path = Path.Combine(directory, Path.GetFileNameWithoutExtension(statePath) + "-signals.json");
             if (File.Exists(path))
             {

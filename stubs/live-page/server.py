@@ -120,8 +120,8 @@ class Handler(BaseHTTPRequestHandler):
             self.send((HERE / "index.html").read_text(encoding="utf-8"), "text/html; charset=utf-8")
         elif path == "/api/room":
             self.send(json.dumps(page_state(room_at(time.time() - START)), ensure_ascii=False), "application/json")
-        elif path.startswith("/api/live/") and dashboard(path[10:], time.time()) is not None:
-            self.send(json.dumps(dashboard(path[10:], time.time()), ensure_ascii=False), "application/json")
+        elif path.startswith("/api/live/") and (figures := dashboard(path[10:], time.time())) is not None:
+            self.send(json.dumps(figures, ensure_ascii=False), "application/json")
         else:
             self.send_error(404)
 

@@ -5,24 +5,11 @@ using System.Text.Json;
 namespace LiveCoachAI.Windows.Tests;
 
 /// <summary>Audio capture, transcription and voiceprint; WAVs are spoken by espeak-ng at test time.</summary>
-public sealed class AudioTests : IDisposable
+public sealed class AudioTests : TempFolderTests
 {
     private const string Host = "Hello everyone, welcome back to my live stream tonight.";
-    private readonly string root = Path.Combine(Path.GetTempPath(), "audio-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string originalDirectory = Environment.CurrentDirectory;
 
-    public AudioTests()
-    {
-        Directory.CreateDirectory(Path.Combine(root, "audio"));
-        Environment.CurrentDirectory = root;
-        TimeSyncRuntime.Initialize();
-    }
-
-    public void Dispose()
-    {
-        Environment.CurrentDirectory = originalDirectory;
-        Directory.Delete(root, true);
-    }
+    public AudioTests() => Directory.CreateDirectory(Path.Combine(root, "audio"));
 
     [Fact]
     public void BothSourcesCutSpeechAndClippingIntoSegmentsInRealTime()

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace LiveCoachAI.Windows.Tests;
 
 /// <summary>Window picking and screen capture on the Xvfb display (stubs/user32), storage and grouping.</summary>
-public sealed class CaptureTests : IDisposable
+public sealed class CaptureTests : TempFolderTests
 {
     // Opens white X windows from another process: the first is mapped, the rest stay unmapped.
     private const string WindowScript =
@@ -18,23 +18,13 @@ public sealed class CaptureTests : IDisposable
         " i==0 and x.XMapWindow(d,w)\n" +
         "x.XFlush(d);time.sleep(120)\n";
 
-    private readonly string root = Path.Combine(Path.GetTempPath(), "capture-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string originalDirectory = Environment.CurrentDirectory;
     private readonly string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
     private Process? windows;
 
-    public CaptureTests()
-    {
-        Directory.CreateDirectory(root);
-        Environment.CurrentDirectory = root;
-        TimeSyncRuntime.Initialize();
-    }
-
-    public void Dispose()
+    public override void Dispose()
     {
         if (windows is { HasExited: false }) windows.Kill();
-        Environment.CurrentDirectory = originalDirectory;
-        Directory.Delete(root, true);
+        base.Dispose();
     }
 
     [Fact]

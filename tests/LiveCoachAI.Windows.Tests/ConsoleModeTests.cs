@@ -7,29 +7,23 @@ namespace LiveCoachAI.Windows.Tests;
 /// The console modes and the config plumbing, each in a temporary folder used as app root and
 /// current directory, with no model configured.
 /// </summary>
-public sealed class ConsoleModeTests : IDisposable
+public sealed class ConsoleModeTests : TempFolderTests
 {
     private static readonly string[] ProviderVariables =
         { "DOUBAO_BASE_URL", "ARK_BASE_URL", "DOUBAO_API_KEY", "ARK_API_KEY", "VOLCENGINE_API_KEY", "LIVECOACH_DISABLE_DPAPI_CREDENTIAL" };
-    private readonly string root = Path.Combine(Path.GetTempPath(), "c2-" + Guid.NewGuid().ToString("N"));
-    private readonly string previousDirectory = Environment.CurrentDirectory;
     private readonly Dictionary<string, string?> previousVariables = ProviderVariables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
 
     public ConsoleModeTests()
     {
-        Directory.CreateDirectory(root);
-        Environment.CurrentDirectory = root;
         AppDomain.CurrentDomain.SetData("APP_CONTEXT_BASE_DIRECTORY", root + Path.DirectorySeparatorChar);
         foreach (var name in ProviderVariables) Environment.SetEnvironmentVariable(name, null);
-        TimeSyncRuntime.Initialize();
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         AppDomain.CurrentDomain.SetData("APP_CONTEXT_BASE_DIRECTORY", null);
-        Environment.CurrentDirectory = previousDirectory;
         foreach (var pair in previousVariables) Environment.SetEnvironmentVariable(pair.Key, pair.Value);
-        Directory.Delete(root, true);
+        base.Dispose();
     }
 
     [Theory]

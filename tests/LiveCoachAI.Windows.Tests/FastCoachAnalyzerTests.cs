@@ -7,23 +7,9 @@ using LiveCoachAI.Windows;
 
 namespace LiveCoachAI.Windows.Tests;
 
-public sealed class FastCoachAnalyzerTests : IDisposable
+public sealed class FastCoachAnalyzerTests : TempFolderTests
 {
     private const long At = 2_000_000_000_000;
-    private readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "c1-" + Guid.NewGuid().ToString("N"))).FullName;
-    private readonly string previousDirectory = Environment.CurrentDirectory;
-
-    public FastCoachAnalyzerTests()
-    {
-        Environment.CurrentDirectory = root;
-        TimeSyncRuntime.Initialize();
-    }
-
-    public void Dispose()
-    {
-        Environment.CurrentDirectory = previousDirectory;
-        Directory.Delete(root, true);
-    }
 
     [Fact]
     public async Task AReminderThroughTheModelGivesALineFromTheFrameAndOneRecord()

@@ -12,6 +12,7 @@ public sealed class RemoteRelayTests : IDisposable
     private readonly Process relay;
     private readonly HttpClient http = new();
     private readonly string baseUrl;
+    private readonly string root = Path.Combine(Path.GetTempPath(), "relay-" + Guid.NewGuid().ToString("N"));
 
     public RemoteRelayTests()
     {
@@ -20,7 +21,6 @@ public sealed class RemoteRelayTests : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         baseUrl = $"http://127.0.0.1:{port}/";
-        var root = Path.Combine(Path.GetTempPath(), "relay-" + Guid.NewGuid().ToString("N"));
         var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../003_LiveCoachRelay/bin/Debug/net10.0/LiveCoachRelay.dll"));
         relay = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --prefix={baseUrl} --key=k1 --state={root}/state.json --anchors-root={root}/anchors")
         {
@@ -89,6 +89,8 @@ public sealed class RemoteRelayTests : IDisposable
     public void Dispose()
     {
         relay.Kill();
+        relay.WaitForExit();
         http.Dispose();
+        if (Directory.Exists(root)) Directory.Delete(root, true);
     }
 }
