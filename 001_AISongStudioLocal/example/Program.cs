@@ -1,12 +1,16 @@
 // Renders a preview (at most 12 s) and a full song with the stand-in engines in stubs/.
-// Usage: SongRenderExample <song.wav> <voice.pth> [semitones]; results go to out/ beside the song.
+// Usage: SongRenderExample <song.wav> <voice.pth> [semitones] [--voice-authorized] [--song-rights-confirmed];
+// results go to out/ beside the song. The two switches are the user's own confirmations for the preview.
 using AISongStudio.Local;
 using AISongStudio.Local.Models;
 using AISongStudio.Local.Services;
 
+var voiceAuthorized = args.Contains("--voice-authorized");
+var songRightsConfirmed = args.Contains("--song-rights-confirmed");
+args = args.Where(arg => !arg.StartsWith("--")).ToArray();
 if (args.Length < 2)
 {
-    Console.Error.WriteLine("usage: SongRenderExample <song.wav> <voice.pth> [semitones]");
+    Console.Error.WriteLine("usage: SongRenderExample <song.wav> <voice.pth> [semitones] [--voice-authorized] [--song-rights-confirmed]");
     return 2;
 }
 var output = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[0]))!, "out");
@@ -31,19 +35,27 @@ void Log(string line)
     if (line.StartsWith("> ")) Console.WriteLine(line);
 }
 
-var preview = await pipeline.RunAsync(
-    request with
-    {
-        IsPreview = true, DurationSeconds = SongPipelineService.MaxPreviewDurationSeconds,
-        Authorization = new PipelineAuthorization(true, true, "local_preview"),
-    },
-    new ConsoleProgress(), Log, CancellationToken.None);
-Console.WriteLine("preview: " + preview.FinalMixPath);
+try
+{
+    var preview = await pipeline.RunAsync(
+        request with
+        {
+            IsPreview = true, DurationSeconds = SongPipelineService.MaxPreviewDurationSeconds,
+            Authorization = new PipelineAuthorization(voiceAuthorized, songRightsConfirmed, "local_preview"),
+        },
+        new ConsoleProgress(), Log, CancellationToken.None);
+    Console.WriteLine("preview: " + preview.FinalMixPath);
 
-var full = await pipeline.RunAsync(request, new ConsoleProgress(), Log, CancellationToken.None);
-Console.WriteLine("song: " + full.FinalMixPath);
-Console.WriteLine("stems: " + full.VocalPath + " | " + full.InstrumentalPath + " | " + full.ConvertedVocalPath);
-Console.WriteLine("engine output: " + logPath);
+    var full = await pipeline.RunAsync(request, new ConsoleProgress(), Log, CancellationToken.None);
+    Console.WriteLine("song: " + full.FinalMixPath);
+    Console.WriteLine("stems: " + full.VocalPath + " | " + full.InstrumentalPath + " | " + full.ConvertedVocalPath);
+    Console.WriteLine("engine output: " + logPath);
+}
+catch (Exception ex)
+{
+    Console.Error.WriteLine(ex.Message);
+    return 1;
+}
 return 0;
 
 sealed class ConsoleProgress : IProgress<PipelineProgress>

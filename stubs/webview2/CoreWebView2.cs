@@ -189,6 +189,11 @@ internal sealed class DevToolsConnection : IDisposable
                 RedirectStandardError = true,
                 RedirectStandardOutput = true
             })!;
+            // As the WebView2 runtime ends with its host, a watcher ends chromium once this
+            // process is gone, however it ended (a killed host runs no ProcessExit handler).
+            Process.Start(new ProcessStartInfo("/bin/sh",
+                $"-c \"while kill -0 {Process.GetCurrentProcess().Id} && kill -0 {process.Id}; do sleep 1; done 2>/dev/null; kill {process.Id} 2>/dev/null\"")
+            { UseShellExecute = false });
             // Chromium's log lines are read and dropped so a full pipe never stalls it.
             process.ErrorDataReceived += (_, _) => { };
             process.OutputDataReceived += (_, _) => { };

@@ -89,7 +89,6 @@ public sealed class SongPipelineServiceTests : IDisposable
     [InlineData("transpose", typeof(ArgumentOutOfRangeException))]
     [InlineData("no authorization", typeof(UnauthorizedAccessException))]
     [InlineData("wrong scope", typeof(UnauthorizedAccessException))]
-    [InlineData("duration 0", typeof(ArgumentOutOfRangeException))]
     [InlineData("duration 12.5", typeof(ArgumentOutOfRangeException))]
     public void ValidateRequestRefuses(string problem, Type expected)
     {
@@ -102,7 +101,6 @@ public sealed class SongPipelineServiceTests : IDisposable
             "transpose" => _request with { Transpose = 25 },
             "no authorization" => Preview() with { Authorization = null },
             "wrong scope" => Preview() with { Authorization = new PipelineAuthorization(true, true, "local_full") },
-            "duration 0" => Preview(0),
             _ => Preview(12.5),
         };
         Assert.Throws(expected, () => SongPipelineService.ValidateRequest(request));

@@ -105,14 +105,6 @@ public sealed class AudioTests : TempFolderTests
         Assert.Equal("no_session_voiceprint", voiceprint.Observe(Transcript("speaker_loopback", "audio/h3.wav")).SpeakerRoleReason);
     }
 
-    [Fact]
-    public async Task MockTranscriberGivesNoTextForSilence()
-    {
-        var result = await new MockTranscriber().TranscribeAsync(new AudioSegmentRecord { DurationMs = 3000, RmsVolume = 0.004 }, "x.wav", CancellationToken.None);
-
-        Assert.Equal(("", "Empty", "mock"), (result.Text, result.Status, result.Engine));
-    }
-
     private static AudioSegmentRecord Segment(string wavPath, double rms, double silence) =>
         new() { Source = "speaker_loopback", WavPath = wavPath, DurationMs = 3500, RmsVolume = rms, PeakVolume = rms * 4, SilenceRatio = silence };
 

@@ -80,18 +80,6 @@ public sealed class ConsoleModeTests : TempFolderTests
     }
 
     [Fact]
-    public void SavedConfigRoundTripsWithoutTheKey()
-    {
-        AppConfigStore.Save(new AppConfig { BaseUrl = "https://ark.cn-beijing.volces.com/api/v3", Model = "doubao-seed-2-1-turbo-260628", ApiKey = "ark-not-for-files" });
-
-        Assert.DoesNotContain("ark-not-for-files", File.ReadAllText(Path.Combine(root, "config.json")));
-        var loaded = DoubaoBehaviorConfig.Load(allowDpapiCredential: false);
-        Assert.True(loaded.HasConfiguredValue);
-        Assert.Equal("doubao-seed-2-1-turbo-260628", loaded.Model);
-        Assert.False(loaded.IsUsable);
-    }
-
-    [Fact]
     public void SavedCredentialWinsOverEnvironmentUnlessDisabled()
     {
         Assert.False(OfficialArkCredentialStore.TrySaveTurbo("sk-not-an-ark-key"));

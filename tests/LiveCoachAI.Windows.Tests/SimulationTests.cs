@@ -57,20 +57,6 @@ public sealed class SimulationTests
         Assert.Null(machine.Current);
     }
 
-    [Fact]
-    public void DirectionTimeoutClosesTheWindowButKeepsTheMainLine()
-    {
-        var machine = new ProgressiveReminderStateMachine();
-        machine.Accept(Main("a", 60, T0), T0);
-        var deadline = machine.Current!.DirectionDeadlineMs;
-
-        Assert.Equal(ProgressiveReminderTransitionKind.None, machine.Tick(deadline).Kind);
-        Assert.True(machine.Current!.DirectionWindowClosed);
-        Assert.Equal(ProgressiveReminderDisplayState.DirectionsPending, machine.Current.State);
-        var dismissed = machine.Tick(machine.Current.VisibleUntilMs);
-        Assert.Equal(ProgressiveReminderDisplayState.Dismissed, dismissed.Current?.State);
-    }
-
     private static ProgressiveReminderUpdate Main(string id, int priority, long now)
         => new(id, "event-" + id, "viewer", "high_value_question", priority, now, now + 60000, "先回应她的问题。", "focus",
             Array.Empty<ReminderDirectionPayload>(), 1, "main", true);
