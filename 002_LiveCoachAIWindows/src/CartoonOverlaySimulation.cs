@@ -70,35 +70,35 @@ internal static class CartoonOverlaySimulation
 
         // Same event and display state in both calls; only the incoming flag differs, so arrival
         // must show Receiving and the settled case Thinking.
-        var arrivalState = WarmLightSpiritPresentation.Resolve("high_value_question", "focus", 78, false, ProgressiveReminderDisplayState.DirectionsPending, justReceived: true);
+        var arrivalState = WarmLightSpiritPresentation.Resolve("high_value_question", "focus", 78, false, ProgressiveReminderDisplayState.DirectionsPending, incoming: true);
         var mainOk = arrivalState == WarmLightSpiritState.Receiving;
         Console.WriteLine($"{(mainOk ? "PASS" : "FAIL")}|spirit_main_arrival|{arrivalState}");
         passed += mainOk ? 1 : 0;
-        var pendingState = WarmLightSpiritPresentation.Resolve("high_value_question", "focus", 78, false, ProgressiveReminderDisplayState.DirectionsPending, justReceived: false);
+        var pendingState = WarmLightSpiritPresentation.Resolve("high_value_question", "focus", 78, false, ProgressiveReminderDisplayState.DirectionsPending, incoming: false);
         var pendingOk = pendingState == WarmLightSpiritState.Thinking;
         Console.WriteLine($"{(pendingOk ? "PASS" : "FAIL")}|spirit_directions_pending|{pendingState}");
         passed += pendingOk ? 1 : 0;
-        var combinedState = WarmLightSpiritPresentation.Resolve("high_value_question", "focus", 78, false, ProgressiveReminderDisplayState.CombinedVisible, justReceived: false);
+        var combinedState = WarmLightSpiritPresentation.Resolve("high_value_question", "focus", 78, false, ProgressiveReminderDisplayState.CombinedVisible, incoming: false);
         var combinedOk = combinedState == WarmLightSpiritState.Combined;
         Console.WriteLine($"{(combinedOk ? "PASS" : "FAIL")}|spirit_directions_combined|{combinedState}");
         passed += combinedOk ? 1 : 0;
         // Urgency 95 is passed here instead of the event's mapped 90, and the expected result is
         // Urgent.
-        var protectedState = WarmLightSpiritPresentation.Resolve("major_fresh_gift", "relationship", 95, false, ProgressiveReminderDisplayState.MainVisible, justReceived: false);
+        var protectedState = WarmLightSpiritPresentation.Resolve("major_fresh_gift", "relationship", 95, false, ProgressiveReminderDisplayState.MainVisible, incoming: false);
         var protectedOk = protectedState == WarmLightSpiritState.Urgent;
         Console.WriteLine($"{(protectedOk ? "PASS" : "FAIL")}|spirit_priority_preempt|{protectedState}");
         passed += protectedOk ? 1 : 0;
         // The pk mode must stay Quiet even at urgency 82, higher than the 78 that yields Thinking
         // above.
-        var pkState = WarmLightSpiritPresentation.Resolve("link_mic_round_gap", "pk", 82, false, ProgressiveReminderDisplayState.MainVisible, justReceived: false);
+        var pkState = WarmLightSpiritPresentation.Resolve("link_mic_round_gap", "pk", 82, false, ProgressiveReminderDisplayState.MainVisible, incoming: false);
         var pkOk = pkState == WarmLightSpiritState.Quiet;
         Console.WriteLine($"{(pkOk ? "PASS" : "FAIL")}|spirit_pk_quiet|{pkState}");
         passed += pkOk ? 1 : 0;
-        var errorState = WarmLightSpiritPresentation.Resolve("audio_failure", "alert", 100, false, ProgressiveReminderDisplayState.MainVisible, justReceived: false);
+        var errorState = WarmLightSpiritPresentation.Resolve("audio_failure", "alert", 100, false, ProgressiveReminderDisplayState.MainVisible, incoming: false);
         var errorOk = errorState == WarmLightSpiritState.ErrorOffline;
         Console.WriteLine($"{(errorOk ? "PASS" : "FAIL")}|spirit_technical_error|{errorState}");
         passed += errorOk ? 1 : 0;
-        var praiseState = WarmLightSpiritPresentation.Resolve("anchor_positive_momentum", "room", 58, false, ProgressiveReminderDisplayState.MainVisible, justReceived: false);
+        var praiseState = WarmLightSpiritPresentation.Resolve("anchor_positive_momentum", "room", 58, false, ProgressiveReminderDisplayState.MainVisible, incoming: false);
         var praiseOk = praiseState == WarmLightSpiritState.Praise;
         Console.WriteLine($"{(praiseOk ? "PASS" : "FAIL")}|spirit_positive_feedback|{praiseState}");
         passed += praiseOk ? 1 : 0;

@@ -12,7 +12,7 @@ namespace LiveCoachAI.Windows
             int urgency,
             bool isCooldown,
             ProgressiveReminderDisplayState reminderState,
-            bool justReceived = false)
+            bool incoming = false)
         {
             // Null inputs become empty strings so every comparison below is case- and
             // whitespace-insensitive without null checks.
@@ -33,7 +33,7 @@ namespace LiveCoachAI.Windows
             {
                 return WarmLightSpiritState.Quiet;
             }
-            if (justReceived)
+            if (incoming)
             {
                 return WarmLightSpiritState.Receiving;
             }
