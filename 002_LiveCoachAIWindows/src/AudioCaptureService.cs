@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -51,6 +52,10 @@ internal sealed class AudioCaptureService : IDisposable
     private readonly object sync = new();
     private readonly List<AudioBuffer> buffers = new();
     private readonly Queue<PcmFrame> preRollFrames = new();
+    private readonly ConcurrentQueue<nint> filledHeaders = new();
+    private readonly AutoResetEvent filledSignal = new(false);
+    private Thread? bufferThread;
+    private volatile bool bufferThreadStopping;
 
     private nint waveInHandle;
     private WaveFormatEx activeFormat;
@@ -84,7 +89,7 @@ internal sealed class AudioCaptureService : IDisposable
         // must fit in a uint, or checked throws.
         deviceId = resolvedDeviceId is >= 0 ? checked((uint)resolvedDeviceId.Value) : WaveMapper;
         deviceName = ResolveDeviceName(resolvedDeviceId);
-        waveInProc = HandleWaveInMessage;
+        waveInProc = QueueFilledBuffer;
     }
 
     public string AudioDirectory => audioDirectory;
@@ -141,6 +146,9 @@ internal sealed class AudioCaptureService : IDisposable
                 return;
             }
 
+            bufferThreadStopping = false;
+            bufferThread = new Thread(ProcessFilledBuffers) { IsBackground = true, Name = "dry-microphone-buffers" };
+            bufferThread.Start();
             PrepareBuffers();
             var startResult = AudioNativeMethods.waveInStart(waveInHandle);
             if (startResult != MmSysErrNoError)
@@ -238,6 +246,7 @@ internal sealed class AudioCaptureService : IDisposable
         for (var i = 0; i < BufferCount; i++)
         {
             var buffer = new AudioBuffer(bufferSize);
+            buffers.Add(buffer);
             buffer.Header.lpData = buffer.Data;
             buffer.Header.dwBufferLength = (uint)bufferSize;
             // The header is copied into unmanaged memory because the driver keeps and updates that
@@ -260,8 +269,38 @@ internal sealed class AudioCaptureService : IDisposable
             {
                 throw new InvalidOperationException($"waveInAddBuffer failed code={addResult}");
             }
+        }
+    }
 
-            buffers.Add(buffer);
+    /// <summary>
+    /// The winmm callback only queues the filled header and signals the buffer thread: the platform
+    /// allows no wave calls, locks or file I/O inside it.
+    /// </summary>
+    private void QueueFilledBuffer(nint handle, int message, nint instance, nint headerPointer, nint reserved)
+    {
+        if (message == WimData && headerPointer != nint.Zero)
+        {
+            filledHeaders.Enqueue(headerPointer);
+            filledSignal.Set();
+        }
+    }
+
+    private void ProcessFilledBuffers()
+    {
+        while (true)
+        {
+            filledSignal.WaitOne();
+            // Read before draining: once set, every header the reset returned is already queued.
+            var stopAfterDrain = bufferThreadStopping;
+            while (filledHeaders.TryDequeue(out var headerPointer))
+            {
+                HandleWaveInMessage(waveInHandle, WimData, nint.Zero, headerPointer, nint.Zero);
+            }
+
+            if (stopAfterDrain)
+            {
+                return;
+            }
         }
     }
 
@@ -286,7 +325,15 @@ internal sealed class AudioCaptureService : IDisposable
             {
                 var data = new byte[(int)header.dwBytesRecorded];
                 Marshal.Copy(header.lpData, data, 0, data.Length);
-                WriteAudioData(data);
+                try
+                {
+                    WriteAudioData(data);
+                }
+                catch (Exception ex)
+                {
+                    // A failed write still queues the buffer again below, so capture goes on.
+                    LogFailure("Write", ex.Message);
+                }
             }
 
             // Once Stop has begun, the buffer is not queued again. This lets waveInReset drain
@@ -433,8 +480,8 @@ internal sealed class AudioCaptureService : IDisposable
                     CaptureQuality = features.CaptureQuality,
                 };
                 AppendSegmentRecord(record);
-                // Subscribers run while sync is held, on the winmm callback thread or the thread
-                // calling Stop.
+                // Subscribers run while sync is held, on the buffer thread or the thread calling
+                // Stop.
                 SegmentRecorded?.Invoke(record);
                 LiveSyncTestLog.Write(
                     "AudioSegmentSaved",
@@ -455,6 +502,14 @@ internal sealed class AudioCaptureService : IDisposable
         }
         finally
         {
+            try
+            {
+                currentSegmentStream?.Dispose();
+            }
+            catch (IOException)
+            {
+                // The failure that left the file open was logged above.
+            }
             currentSegmentStream = null;
             currentSegmentPath = null;
             currentSegmentStartTimestampMs = 0;
@@ -710,6 +765,12 @@ internal sealed class AudioCaptureService : IDisposable
 
     private void CleanupAfterFailedStart()
     {
+        if (waveInHandle != nint.Zero)
+        {
+            // Buffers already queued must come back from the driver before they are freed.
+            AudioNativeMethods.waveInReset(waveInHandle);
+        }
+
         lock (sync)
         {
             started = false;
@@ -725,6 +786,20 @@ internal sealed class AudioCaptureService : IDisposable
 
     private void ReleaseWaveInResources()
     {
+        // The buffer thread handles what the reset returned and ends before any header is freed.
+        if (bufferThread is not null)
+        {
+            bufferThreadStopping = true;
+            filledSignal.Set();
+            bufferThread.Join();
+            bufferThread = null;
+            // A header returned after the last drain is about to be freed, so the next start must
+            // not see it.
+            while (filledHeaders.TryDequeue(out _))
+            {
+            }
+        }
+
         // Each header is unprepared before its memory is freed, and waveInClose runs after all of
         // them.
         foreach (var buffer in buffers)

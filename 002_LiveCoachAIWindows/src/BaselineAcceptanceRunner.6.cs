@@ -205,10 +205,9 @@ namespace LiveCoachAI.Windows
             await WriteJsonl(jsonlPath, cases);
             Console.WriteLine($"PHASE1_DONE|cases={cases.Count}|path={jsonlPath}");
 
-            // The AI filter compares trigger types with case-sensitive equality, while the case
-            // filter above goes through HasTriggerFilter. A filter written in different case can
-            // therefore build cases that then get no AI run.
-            var aiCandidates = cases.Where(item => triggerFilter is null || item.TriggerType == triggerFilter).ToArray();
+            // The AI filter goes through HasTriggerFilter like the case filter above, so every case
+            // built for a filter gets its AI run.
+            var aiCandidates = cases.Where(item => string.IsNullOrWhiteSpace(triggerFilter) || HasTriggerFilter(triggerFilter, item.TriggerType)).ToArray();
             foreach (var item in aiCandidates)
             {
                 await RunAiAsync(item, outputDir, currentValueGate);

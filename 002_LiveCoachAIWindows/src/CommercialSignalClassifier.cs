@@ -187,8 +187,9 @@ internal static class CommercialSignalClassifier
     private static CommercialConsumptionBand BuildExtendedBand(int levelNumber)
     {
         // Levels 61-70 give exponent 1 (10,000,000-100,000,000 yuan, boost 280); integer division
-        // keeps each ten-level tier on one exponent.
-        var exponent = Math.Max(0, (levelNumber - 51) / 10);
+        // keeps each ten-level tier on one exponent. Levels past 270 stay on the last tier whose
+        // yuan range fits a decimal.
+        var exponent = Math.Min(21, Math.Max(0, (levelNumber - 51) / 10));
         var minYuan = Pow10Range(1_000_000, exponent);
         var maxYuan = minYuan * 10;
         var tierStart = 51 + exponent * 10;

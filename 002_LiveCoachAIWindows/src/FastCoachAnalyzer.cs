@@ -44,7 +44,7 @@ internal sealed partial class FastCoachAnalyzer
             {
                 main_chars = mainContextChars,
                 auxiliary_chars = auxiliaryContextChars,
-                main_context = Trim(mainContextJson, DefaultAuxiliaryRequestTimeoutMs)
+                main_context = Trim(mainContextJson, 5000)
             });
 
         if (!config.IsUsable)
@@ -246,8 +246,7 @@ internal sealed partial class FastCoachAnalyzer
         var opportunityAssessment = decisionCard.OpportunityAssessment;
         if (opportunityAssessment is { ShouldIntervene: true })
         {
-            // On this path the value-gated strategy receives the auxiliary token, not the main
-            // one.
+            // The value-gated strategy sends only the main line, so it takes the main token.
             return await AnalyzeValueGatedStrategyAsync(
                 input,
                 currentFrame,
@@ -261,7 +260,7 @@ internal sealed partial class FastCoachAnalyzer
                 recentReminders,
                 currentLiveSessionId,
                 onTeleprompterReady,
-                auxiliaryCancellationToken);
+                cancellationToken);
         }
 
         // Main and auxiliary work hang off different caller tokens. Cancelling the auxiliary

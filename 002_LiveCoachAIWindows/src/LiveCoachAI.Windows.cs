@@ -307,7 +307,12 @@ internal sealed class WindowSelector : IDisposable
         // the timer thread.
         if (!TryReadWindow(current.Hwnd, out var fresh))
         {
-            ClearSelection();
+            lock (syncRoot)
+            {
+                // A window chosen while this check ran is kept.
+                if (!ReferenceEquals(selectedWindow, current)) return;
+                selectedWindow = null;
+            }
             SelectedWindowInvalidated?.Invoke();
             return;
         }
@@ -341,6 +346,7 @@ internal sealed class WindowSelector : IDisposable
             TimeSyncEngine.GetTimeBucket(capturedAtMs), "window");
         lock (syncRoot)
         {
+            if (!ReferenceEquals(selectedWindow, current)) return;
             selectedWindow = context;
         }
 

@@ -154,12 +154,18 @@ internal sealed partial class MainForm
             {
                 LiveSyncTestLog.Write("ManualReadError", "manual Chrome refresh failed; AI request was not triggered");
             }
+            return;
         }
         finally
         {
             reading = false;
             readButton.Text = "读取";
             UpdateState();
+        }
+
+        if (generateAfterRead)
+        {
+            await GenerateSuggestionAsync();
         }
     }
 

@@ -168,7 +168,7 @@ internal sealed partial class MainForm : Form
             adviceEvent.Diagnosis,
             adviceEvent.WhyItMatters,
             adviceEvent.NextMove,
-            adviceEvent.TeleprompterLine,
+            adviceTeleprompterLineText,
             momentumPraiseText,
             adviceEvent.EventType,
             adviceEvent.ReminderId,

@@ -12,6 +12,11 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private async Task RunAudioSelfCheckAsync()
     {
+        if (!audioSelfCheckButton.Enabled)
+        {
+            return;
+        }
+
         audioSelfCheckButton.Enabled = false;
         MessageBox.Show(
             "点击确定后，请让直播间或电脑扬声器播放声音 10 秒。",

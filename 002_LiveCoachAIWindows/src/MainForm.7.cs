@@ -473,6 +473,18 @@ internal sealed partial class MainForm : Form
                     publishedExpectsDirections = reminderExpectsDirections;
                     mainReminderPublishedAtMs =
                         TimeSyncEngine.GetAdjustedTimestampMs("advice");
+                    // The shown line counts as published whatever becomes of the full response.
+                    highValueSceneGate.MarkGenerated(gateDecision, mainReminderPublishedAtMs);
+                    if (!reminderShadowMode)
+                    {
+                        reminderExecutionTracker.Register(
+                            gateDecision.TriggerType,
+                            partialReminderText,
+                            mainReminderPublishedAtMs,
+                            gateDecision.RelationshipAction?.TaskId ?? "",
+                            gateDecision.RelationshipAction?.DisplayName ?? gateDecision.TargetName);
+                    }
+                    highValueSceneGate.CommitCooldown(gateDecision, mainReminderPublishedAtMs);
                 },
                 timingCancellation.Token,
                 requestCancellation.Token);

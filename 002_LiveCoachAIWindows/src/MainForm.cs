@@ -541,7 +541,10 @@ sealed partial class MainForm : Form
                     break;
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            LiveSyncTestLog.Write("CoachUiCommandError", LiveSyncTestLog.Clean(ex.Message));
+        }
     }
     /// <summary>
     /// Only non-blank fields overwrite the inputs, so the page can send a partial update without

@@ -87,7 +87,12 @@ internal sealed class WhisperTranscriber : IAudioTranscriber
             }
 
             // Awaiting the finished exit task surfaces any exception it holds. ExitCode can be
-            // read only after the process has exited.
+            // read only after the process has exited. A cancelled wait leaves it running, so it is
+            // killed first.
+            if (exitTask.IsCanceled)
+            {
+                TryKill(process);
+            }
             await exitTask;
             if (process.ExitCode != 0)
             {

@@ -199,6 +199,13 @@ internal static class VoiceFeatureExtractor
                 reader.ReadInt32();
                 reader.ReadInt16();
                 bitsPerSample = reader.ReadInt16();
+                // The extensible tag (0xFFFE) carries the real format in the first two bytes of
+                // its sub-format GUID, after cbSize, valid bits and the channel mask.
+                if (audioFormat == unchecked((short)0xFFFE) && chunkSize >= 26)
+                {
+                    reader.ReadBytes(8);
+                    audioFormat = reader.ReadInt16();
+                }
             }
             else if (chunkId == "data")
             {

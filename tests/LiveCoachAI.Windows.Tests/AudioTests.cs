@@ -93,7 +93,9 @@ public sealed class AudioTests : TempFolderTests
         voiceprint.UpdateLiveSession("live-1", sessionChanged: true);
         var first = voiceprint.Observe(Transcript("microphone_dry", Speak("audio/h1.wav", "en-us", Host)));
         voiceprint.Observe(Transcript("microphone_dry", Speak("audio/h2.wav", "en-us", "Thank you so much for the gift, that means a lot to me.")));
-        var host = voiceprint.Observe(Transcript("speaker_loopback", Speak("audio/h3.wav", "en-us", "Let us play one more round before we take a short break.")));
+        // The host's third line comes as 32-bit float with the extensible format tag.
+        Run("ffmpeg", $"-loglevel error -i \"{Path.Combine(root, Speak("audio/h3s.wav", "en-us", "Let us play one more round before we take a short break."))}\" -c:a pcm_f32le \"{Path.Combine(root, "audio", "h3.wav")}\"");
+        var host = voiceprint.Observe(Transcript("speaker_loopback", "audio/h3.wav"));
         var guest = voiceprint.Observe(Transcript("speaker_loopback", Speak("audio/g.wav", "en-us+f3", "Let us play one more round before we take a short break.")));
 
         Assert.Equal(("anchor_like", null), (first.SpeakerRole, first.VoiceprintSimilarity));

@@ -10,7 +10,7 @@ namespace LiveCoachAI.Windows.Tests;
 public sealed class ConsoleModeTests : TempFolderTests
 {
     private static readonly string[] ProviderVariables =
-        { "DOUBAO_BASE_URL", "ARK_BASE_URL", "DOUBAO_API_KEY", "ARK_API_KEY", "VOLCENGINE_API_KEY", "LIVECOACH_DISABLE_DPAPI_CREDENTIAL" };
+        { "DOUBAO_BASE_URL", "ARK_BASE_URL", "DOUBAO_MODEL", "DOUBAO_API_KEY", "ARK_API_KEY", "VOLCENGINE_API_KEY", "LIVECOACH_DISABLE_DPAPI_CREDENTIAL" };
     private readonly Dictionary<string, string?> previousVariables = ProviderVariables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
 
     public ConsoleModeTests()
@@ -91,6 +91,11 @@ public sealed class ConsoleModeTests : TempFolderTests
         Assert.Equal(("ark-saved-key", "https://ark.cn-beijing.volces.com/api/v3"), (saved.ApiKey, saved.BaseUrl));
         Environment.SetEnvironmentVariable("LIVECOACH_DISABLE_DPAPI_CREDENTIAL", "TRUE");
         Assert.Equal("ark-environment-key", DoubaoBehaviorConfig.Load().ApiKey);
+        File.WriteAllText(Path.Combine(root, "config.json"), "{\"base_url\":\"http://localhost:9/v3\",\"model\":\"file-model\"}");
+        Environment.SetEnvironmentVariable("DOUBAO_BASE_URL", null);
+        Assert.Equal(("http://localhost:9/v3", "file-model"), (DoubaoBehaviorConfig.Load().BaseUrl, DoubaoBehaviorConfig.Load().Model));
+        Environment.SetEnvironmentVariable("DOUBAO_MODEL", "env-model");
+        Assert.Equal("env-model", DoubaoBehaviorConfig.Load().Model);
         Assert.True(OfficialArkCredentialStore.TryDelete());
         Assert.False(OfficialArkCredentialStore.TryLoadTurbo(out _));
     }

@@ -59,6 +59,27 @@ public sealed class FastCoachAnalyzerTests : TempFolderTests
     }
 
     [Fact]
+    public async Task CancellingTheMainWorkEndsTheValueGatedRequestAtOnce()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            using var cancelled = new CancellationTokenSource();
+            cancelled.Cancel();
+            var opportunity = new ReminderOpportunityAssessment(true, "persona_evaluation", 80, 60, "incremental_value", "persona", [], [], [], "", "", "", "", "", "先接住她的评价", true);
+            var watch = Stopwatch.StartNew();
+            await Analyze(Config(silent, "test-key"), "persona_evaluation", "你其实很温柔", opportunity, cancelled.Token);
+
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+        }
+        finally
+        {
+            silent.Stop();
+        }
+    }
+
+    [Fact]
     public async Task WithoutAKeyTheLocalRulesAnswerAndNothingIsSent()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -94,12 +115,12 @@ public sealed class FastCoachAnalyzerTests : TempFolderTests
         Assert.Contains("insufficient", analyzer.ExportRecentRoomChangesForVerification(Metrics("s2", At + 1_000, "3", "50")));
     }
 
-    private Task<FastCoachAnalyzeStats> Analyze(DoubaoBehaviorConfig config, string trigger, string said)
+    private Task<FastCoachAnalyzeStats> Analyze(DoubaoBehaviorConfig config, string trigger, string said, ReminderOpportunityAssessment? opportunity = null, CancellationToken cancellation = default)
     {
         var comment = "小橘子 Lv3: " + said;
         var frame = new SignalFrame(5, [comment], 0, 0, "直播中", new Dictionary<string, string> { ["live.session_id"] = "s1" }, At, TimeSyncEngine.GetTimeBucket(At), "test", "Test");
-        var decision = new HighValueSceneGateDecision(true, trigger, "test", 88, trigger + ":小橘子", "小橘子", said, 0, 0, false, [comment], "Lv3", EventTimestampMs: At);
-        return new FastCoachAnalyzer(root, config).AnalyzeLatestAsync(frame, decision, null, RealtimeSceneSnapshot.Empty, null, null);
+        var decision = new HighValueSceneGateDecision(true, trigger, "test", 88, trigger + ":小橘子", "小橘子", said, 0, 0, false, [comment], "Lv3", EventTimestampMs: At, OpportunityAssessment: opportunity);
+        return new FastCoachAnalyzer(root, config).AnalyzeLatestAsync(frame, decision, null, RealtimeSceneSnapshot.Empty, null, null, cancellationToken: cancellation);
     }
 
     private static SignalFrame Metrics(string session, long at, string online, string heat)

@@ -59,6 +59,7 @@ public sealed class LiveSessionTests
         // The same list plus one more identical "666": only that one is fresh; the gift keeps its first time.
         var second = session.BuildFrame(LiveCoachSession.ParsePageText("console", Page.Replace("Lv18 小暖：666", "Lv18 小暖：666\nLv18 小暖：666")), null, Idle, 2_000);
         var next = session.BuildFrame(LiveCoachSession.ParsePageText("console", Page.Replace("live_a", "live_b")), null, Idle, 3_000);
+        var highLevel = session.BuildFrame(LiveCoachSession.ParsePageText("console", Page.Replace("Lv38", "Lv300")), null, Idle, 4_000);
 
         string Key(SignalFrame frame, string key) => frame.KeywordMap[key];
         Assert.Equal(("True", "2", "2"), (Key(first, "live.session_changed"), Key(first, "room.comment_count"), Key(first, "room.fresh_comment_count")));
@@ -71,6 +72,7 @@ public sealed class LiveSessionTests
         Assert.Equal("Lv18 小暖: 666", first.CommentList[^1]);
         Assert.Equal(("300", "2150", "3400"), (Key(first, "metric.gift_wecoin"), Key(first, "metric.heat"), Key(first, "metric.total_viewers")));
         Assert.Contains("\"rank\":1", Key(first, "commerce.visible_rank_json"));
+        Assert.Contains("\"level_number\":300", Key(highLevel, "commerce.visible_rank_json"));
         Assert.Equal(("waiting", "福袋 1 个"), (Key(first, "wechat.api.status"), Key(first, "commerce.panel_text")));
     }
 
