@@ -93,7 +93,8 @@ public sealed class ConsoleModeTests : TempFolderTests
         Assert.Equal("ark-environment-key", DoubaoBehaviorConfig.Load().ApiKey);
         File.WriteAllText(Path.Combine(root, "config.json"), "{\"base_url\":\"http://localhost:9/v3\",\"model\":\"file-model\"}");
         Environment.SetEnvironmentVariable("DOUBAO_BASE_URL", null);
-        Assert.Equal(("http://localhost:9/v3", "file-model"), (DoubaoBehaviorConfig.Load().BaseUrl, DoubaoBehaviorConfig.Load().Model));
+        var fromFile = DoubaoBehaviorConfig.Load();
+        Assert.Equal(("http://localhost:9/v3", "file-model"), (fromFile.BaseUrl, fromFile.Model));
         Environment.SetEnvironmentVariable("DOUBAO_MODEL", "env-model");
         Assert.Equal("env-model", DoubaoBehaviorConfig.Load().Model);
         Assert.True(OfficialArkCredentialStore.TryDelete());

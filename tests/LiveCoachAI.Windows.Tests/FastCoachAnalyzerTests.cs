@@ -51,26 +51,13 @@ public sealed class FastCoachAnalyzerTests : TempFolderTests
             Assert.Contains("小橘子", stats.TeleprompterLine);
             Assert.Contains("timeout", stats.MainError);
             Assert.InRange(watch.ElapsedMilliseconds, 0, 6000);
-        }
-        finally
-        {
-            silent.Stop();
-        }
-    }
 
-    [Fact]
-    public async Task CancellingTheMainWorkEndsTheValueGatedRequestAtOnce()
-    {
-        var silent = new TcpListener(IPAddress.Loopback, 0);
-        silent.Start();
-        try
-        {
+            // Cancelling the main work ends a value-gated line's request at once.
             using var cancelled = new CancellationTokenSource();
             cancelled.Cancel();
             var opportunity = new ReminderOpportunityAssessment(true, "persona_evaluation", 80, 60, "incremental_value", "persona", [], [], [], "", "", "", "", "", "先接住她的评价", true);
-            var watch = Stopwatch.StartNew();
+            watch.Restart();
             await Analyze(Config(silent, "test-key"), "persona_evaluation", "你其实很温柔", opportunity, cancelled.Token);
-
             Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
         }
         finally
