@@ -310,7 +310,11 @@ internal sealed class WindowSelector : IDisposable
             lock (syncRoot)
             {
                 // A window chosen while this check ran is kept.
-                if (!ReferenceEquals(selectedWindow, current)) return;
+                if (!ReferenceEquals(selectedWindow, current))
+                {
+                    return;
+                }
+
                 selectedWindow = null;
             }
             SelectedWindowInvalidated?.Invoke();
@@ -346,7 +350,11 @@ internal sealed class WindowSelector : IDisposable
             TimeSyncEngine.GetTimeBucket(capturedAtMs), "window");
         lock (syncRoot)
         {
-            if (!ReferenceEquals(selectedWindow, current)) return;
+            if (!ReferenceEquals(selectedWindow, current))
+            {
+                return;
+            }
+
             selectedWindow = context;
         }
 
