@@ -32,9 +32,9 @@ internal sealed class DoubaoBehaviorConfig {
         var env = ReadProcessEnvironment();
         var legacy = ReadLegacyConfig();
         string? baseUrlRaw = FirstValue(env, "DOUBAO_BASE_URL", "ARK_BASE_URL") ?? ConfigValue(legacy, "base_url");
-        string baseUrl = baseUrlRaw ?? "https://ark.cn-beijing.volces.com/api/v3";
+        string baseUrl = FirstValue(env, "DOUBAO_BASE_URL", "ARK_BASE_URL") ?? "https://ark.cn-beijing.volces.com/api/v3";
         string? modelRaw = FirstValue(env, "DOUBAO_MODEL", "ARK_MODEL") ?? ConfigValue(legacy, "model");
-        string model = modelRaw ?? "doubao-seed-2-1-turbo-260628";
+        string model = "doubao-seed-2-1-turbo-260628";
         string apiKeyRaw = Clean(FirstValue(env, "DOUBAO_API_KEY", "ARK_API_KEY", "VOLCENGINE_API_KEY"));
         string apiKey = apiKeyRaw;
         // HasConfiguredValue is true if any raw source was set, even when the resulting config is

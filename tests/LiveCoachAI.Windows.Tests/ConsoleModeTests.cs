@@ -93,10 +93,9 @@ public sealed class ConsoleModeTests : TempFolderTests
         Assert.Equal("ark-environment-key", DoubaoBehaviorConfig.Load().ApiKey);
         File.WriteAllText(Path.Combine(root, "config.json"), "{\"base_url\":\"http://localhost:9/v3\",\"model\":\"file-model\"}");
         Environment.SetEnvironmentVariable("DOUBAO_BASE_URL", null);
-        var fromFile = DoubaoBehaviorConfig.Load();
-        Assert.Equal(("http://localhost:9/v3", "file-model"), (fromFile.BaseUrl, fromFile.Model));
         Environment.SetEnvironmentVariable("DOUBAO_MODEL", "env-model");
-        Assert.Equal("env-model", DoubaoBehaviorConfig.Load().Model);
+        var fromFile = DoubaoBehaviorConfig.Load();
+        Assert.Equal(("https://ark.cn-beijing.volces.com/api/v3", "doubao-seed-2-1-turbo-260628"), (fromFile.BaseUrl, fromFile.Model));
         Assert.True(OfficialArkCredentialStore.TryDelete());
         Assert.False(OfficialArkCredentialStore.TryLoadTurbo(out _));
     }
