@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace LiveCoachRelay;

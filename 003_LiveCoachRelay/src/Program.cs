@@ -1,12 +1,7 @@
 using System.Collections.Concurrent;
-using System.IO.Compression;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 
 namespace LiveCoachRelay;
