@@ -239,10 +239,10 @@ internal sealed class AudioCaptureService : IDisposable
     {
         // This is the size of one buffer of about BufferDurationMs of audio, and it is never
         // smaller than one block. At 16 kHz, mono, 16-bit: 32000 B/s * 100 / 1000 = 3200 bytes.
-        var bytesPerMs = Math.Max(activeFormat.nAvgBytesPerSec * BufferDurationMs / 1000U, activeFormat.nBlockAlign);
+        var bytesPerBuffer = Math.Max(activeFormat.nAvgBytesPerSec * BufferDurationMs / 1000U, activeFormat.nBlockAlign);
         // Rounds down to a whole number of blocks so no sample is split across buffers. 3200 % 2 =
         // 0, so it stays 3200.
-        var bufferSize = checked((int)(bytesPerMs - bytesPerMs % activeFormat.nBlockAlign));
+        var bufferSize = checked((int)(bytesPerBuffer - bytesPerBuffer % activeFormat.nBlockAlign));
         for (var i = 0; i < BufferCount; i++)
         {
             var buffer = new AudioBuffer(bufferSize);

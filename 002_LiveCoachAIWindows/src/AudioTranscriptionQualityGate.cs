@@ -22,7 +22,7 @@ internal static class AudioTranscriptionQualityGate
         out AudioTranscriptionResult result,
         out string reason)
     {
-        var speechLikeDryMicrophone =
+        var dryMicrophoneBelowSpeechFloor =
             AudioVoiceprintService.IsExplicitDryMicrophoneSource(segment.Source) &&
             segment.RmsVolume < 0.010 &&
             segment.PeakVolume < 0.18;
@@ -45,7 +45,7 @@ internal static class AudioTranscriptionQualityGate
                     ? "silence_ratio_too_high"
                     : shortDryMicrophoneTail
                         ? "dry_microphone_short_tail"
-                        : speechLikeDryMicrophone
+                        : dryMicrophoneBelowSpeechFloor
                             ? "dry_microphone_below_speech_floor"
                             : "";
         if (reason.Length == 0)
