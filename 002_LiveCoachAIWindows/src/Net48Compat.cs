@@ -45,7 +45,7 @@ internal static class Net48Compat
         public string[] Split(char separator, StringSplitOptions options)
         {
             var parts = text.Split(new[] { separator }, options & StringSplitOptions.RemoveEmptyEntries);
-            if (((int)options & 2) == 0)
+            if ((options & StringSplitOptions.TrimEntries) == 0)
             {
                 return parts;
             }
