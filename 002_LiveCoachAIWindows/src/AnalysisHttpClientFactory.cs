@@ -277,13 +277,13 @@ internal static class AnalysisHttpClientFactory
         proxy = null;
         // Only a single, plain HTTP(S) proxy endpoint is accepted. A target that
         // resolves to itself has no proxy selected.
-        var specificUnscoped = resolved is null ||
+        var notPlainEndpoint = resolved is null ||
             resolved == target ||
             !IsHttpTarget(resolved) ||
             string.IsNullOrWhiteSpace(resolved.Host) ||
             !string.IsNullOrEmpty(resolved.UserInfo) ||
             resolved.Port is <= 0 or > 65535;
-        if (specificUnscoped || resolved!.AbsolutePath != "/" ||
+        if (notPlainEndpoint || resolved!.AbsolutePath != "/" ||
             !string.IsNullOrEmpty(resolved.Query) || !string.IsNullOrEmpty(resolved.Fragment))
         {
             return false;

@@ -49,13 +49,13 @@ internal sealed class AudienceRelationshipTracker
             .ToHashSet(StringComparer.Ordinal);
         // Blank names are not filtered here, so an online entry without a name still creates or
         // refreshes a card under the normalized empty name.
-        foreach (var submittedMember in onlineAudience)
+        foreach (var viewer in onlineAudience)
         {
             var card = GetOrCreate(
-                submittedMember.UserName,
+                viewer.UserName,
                 "",
                 now);
-            card.ObservePresence(submittedMember.UserName, now, true);
+            card.ObservePresence(viewer.UserName, now, true);
             changed.Add(card);
         }
 
@@ -68,15 +68,15 @@ internal sealed class AudienceRelationshipTracker
             departed.ObservePresence(departed.DisplayName, now, false);
         }
 
-        foreach (var submittedMember in ParseRank(frame, "commerce.visible_rank_json"))
+        foreach (var viewer in ParseRank(frame, "commerce.visible_rank_json"))
         {
-            if (string.IsNullOrWhiteSpace(submittedMember.UserName)) continue;
+            if (string.IsNullOrWhiteSpace(viewer.UserName)) continue;
             {
                 var card = GetOrCreate(
-                    submittedMember.UserName,
+                    viewer.UserName,
                     "",
                     now);
-                card.ObserveVisibleRank(submittedMember.UserName, submittedMember.Rank, now);
+                card.ObserveVisibleRank(viewer.UserName, viewer.Rank, now);
                 changed.Add(card);
             }
         }

@@ -100,12 +100,12 @@ internal sealed class DoubaoBehaviorConfig {
     /// the snapshot, and the first non-blank value is returned untrimmed.
     /// </summary>
     private static string? FirstValue(
-        IReadOnlyDictionary<string, string> envLocal,
+        IReadOnlyDictionary<string, string> environmentSnapshot,
         params string[] names) {
         foreach (string name in names) {
             string? processValue = Environment.GetEnvironmentVariable(name);
             if (!string.IsNullOrWhiteSpace(processValue)) return processValue;
-            if (envLocal.TryGetValue(name, out var value) && !string.IsNullOrWhiteSpace(value)) {
+            if (environmentSnapshot.TryGetValue(name, out var value) && !string.IsNullOrWhiteSpace(value)) {
                 return value;
             }
         }
