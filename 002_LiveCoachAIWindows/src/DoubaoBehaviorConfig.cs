@@ -36,13 +36,12 @@ internal sealed class DoubaoBehaviorConfig {
         string? modelRaw = FirstValue(env, "DOUBAO_MODEL", "ARK_MODEL") ?? ConfigValue(legacy, "model");
         string model = "doubao-seed-2-1-turbo-260628";
         string apiKeyRaw = Clean(FirstValue(env, "DOUBAO_API_KEY", "ARK_API_KEY", "VOLCENGINE_API_KEY"));
-        string apiKey = apiKeyRaw;
         // HasConfiguredValue is true if any raw source was set, even when the resulting config is
         // not usable, so callers can tell "nothing set" from "set but incomplete".
         return new DoubaoBehaviorConfig {
             BaseUrl = baseUrl,
             Model = model,
-            ApiKey = apiKey,
+            ApiKey = apiKeyRaw,
             HasConfiguredValue = !string.IsNullOrWhiteSpace(baseUrlRaw) ||
                 !string.IsNullOrWhiteSpace(modelRaw) ||
                 !string.IsNullOrWhiteSpace(apiKeyRaw) ||
