@@ -605,13 +605,13 @@ internal sealed partial class MainForm
         var waitForAnchorTurn = scene.IsLinkMicActive;
         // During link-mic the wait is longer (4 s instead of 2.5 s) because both the anchor and
         // the other voice must fall silent before the reminder goes out.
-        var maxWurstMs = waitForAnchorTurn ? 4000 : 2500;
+        var maxTurnWaitMs = waitForAnchorTurn ? 4000 : 2500;
         // Lifetime already spent is measured from the request start, clamped at zero. Example: a
         // 28 000 ms budget with 27 000 ms spent leaves 1 000 ms, so the wait is capped at 1 000 ms
         // even though 2 500 ms would be allowed.
         var responseAgeMs = Math.Max(0L, TimeSyncEngine.GetAdjustedTimestampMs("advice") - requestStartedMs);
         var remainingLifetimeMs = Math.Max(0L, GetFastAdviceMaxAgeMs(decision) - responseAgeMs);
-        var maxWait = Math.Min(maxWurstMs, remainingLifetimeMs);
+        var maxWait = Math.Min(maxTurnWaitMs, remainingLifetimeMs);
         if (maxWait <= 0)
         {
             LiveSyncTestLog.Write(
