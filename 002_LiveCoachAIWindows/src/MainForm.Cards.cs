@@ -236,7 +236,7 @@ internal sealed partial class MainForm
         input.Text = value;
         input.Width = width;
         input.Height = 30;
-        input.BackColor = Color.FromArgb(24, 31, 42);
+        input.BackColor = Card2;
         input.ForeColor = Color.FromArgb(241, 245, 249);
         input.BorderStyle = BorderStyle.None;
         input.TextAlign = ContentAlignment.MiddleLeft;
