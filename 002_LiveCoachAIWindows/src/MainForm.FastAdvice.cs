@@ -635,7 +635,7 @@ internal sealed partial class MainForm : Form
                     // shown main text keeps its stage.
                     var hasCompleteDirectionsForOverlay =
                         publishedExpectsDirections && reminderDirectionPayloadsForOverlay.Count > 0;
-                    // Stage 2 marks this as a follow-up to the partial with the same reminderId.
+                    // Reminder version 2 marks this as a follow-up to the partial with the same reminderId.
                     // The overlay updates that reminder instead of adding a new one.
                     session.PublishExternalAdvice(
                         analysisStats.LatestAdvice,
