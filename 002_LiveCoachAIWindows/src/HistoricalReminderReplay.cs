@@ -47,11 +47,11 @@ internal static class HistoricalReminderReplay
         foreach (var record in records)
         {
             var decision = ToDecision(record);
-            var source2 = new SignalFrame(8, Array.Empty<string>(), 0, 0, "直播中", new Dictionary<string,string>(StringComparer.Ordinal){{"live.session_id","replay_20260711"},{"live.title","没事儿就来看看我~"},{"system.collecting","True"}}, record.TimestampMs, TimeSyncEngine.GetTimeBucket(record.TimestampMs), "HistoricalReplay", "Replay");
+            var frame = new SignalFrame(8, Array.Empty<string>(), 0, 0, "直播中", new Dictionary<string,string>(StringComparer.Ordinal){{"live.session_id","replay_20260711"},{"live.title","没事儿就来看看我~"},{"system.collecting","True"}}, record.TimestampMs, TimeSyncEngine.GetTimeBucket(record.TimestampMs), "HistoricalReplay", "Replay");
             // A fresh analyzer per record means earlier replays reach it only through the recent
             // list.
             var analyzer = new FastCoachAnalyzer(output);
-            var stats = await analyzer.AnalyzeLatestAsync(source2, decision, null, RealtimeSceneSnapshot.Empty, AnchorSemanticSnapshot.Empty, null, recent);
+            var stats = await analyzer.AnalyzeLatestAsync(frame, decision, null, RealtimeSceneSnapshot.Empty, AnchorSemanticSnapshot.Empty, null, recent);
             replayed.Add(new
             {
                 cooldown_key = record.CooldownKey,

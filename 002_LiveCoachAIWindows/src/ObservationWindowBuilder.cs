@@ -76,13 +76,13 @@ internal sealed class ObservationWindowBuilder : IDisposable
 
         var segments = segmentRecords.Select(segment =>
         {
-            var text = transcriptsById.TryGetValue(segment.AudioSegmentId ?? "", out var transcript) ? transcript : segment;
+            var textSource = transcriptsById.TryGetValue(segment.AudioSegmentId ?? "", out var transcript) ? transcript : segment;
             return new ObservationAudioSegment(segment.TimestampMs, segment.TimeBucket, segment.AudioSegmentId ?? "",
                 segment.AudioStartTimestampMs, segment.AudioEndTimestampMs, segment.AudioDurationMs, segment.AudioWavPath ?? "",
                 segment.AudioRmsVolume, segment.AudioPeakVolume, segment.AudioSilenceRatio, segment.AudioClippingRatio,
-                segment.AudioCaptureQuality ?? "", text.TranscriptStatus ?? "", text.TranscriptLatencyMs, text.TranscriptLanguage ?? "",
-                text.TranscriptText ?? "", text.TranscriptError ?? "", text.TranscriptEngine ?? "", text.AudioSpeakerRole ?? "",
-                text.AudioSpeakerRoleConfidence, text.AudioVoiceprintSimilarity, text.AudioSpeakerRoleReason ?? "");
+                segment.AudioCaptureQuality ?? "", textSource.TranscriptStatus ?? "", textSource.TranscriptLatencyMs, textSource.TranscriptLanguage ?? "",
+                textSource.TranscriptText ?? "", textSource.TranscriptError ?? "", textSource.TranscriptEngine ?? "", textSource.AudioSpeakerRole ?? "",
+                textSource.AudioSpeakerRoleConfidence, textSource.AudioVoiceprintSimilarity, textSource.AudioSpeakerRoleReason ?? "");
         }).ToArray();
         var transcripts = transcriptRecords.Select(record => new ObservationAudioTranscript(record.TimestampMs, record.TimeBucket,
             record.AudioSegmentId ?? "", record.Source, record.TranscriptText ?? "", record.TranscriptStatus ?? "", record.TranscriptLatencyMs,

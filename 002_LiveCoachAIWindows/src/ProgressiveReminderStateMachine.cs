@@ -316,8 +316,8 @@ internal static class ProgressiveReminderSimulation
 
         var limited = Machine();
         limited.Accept(a, 2000000000000);
-        var three = Details(a, 2000000001000) with { Directions = CompleteDirections.Take(2).ToArray() };
-        transition = limited.Accept(three, 2000000001000);
+        var twoDirections = Details(a, 2000000001000) with { Directions = CompleteDirections.Take(2).ToArray() };
+        transition = limited.Accept(twoDirections, 2000000001000);
         harness.Assert("05_only_best_legal_direction_is_shown", transition.Kind == ProgressiveReminderTransitionKind.ExpandDirections &&
             limited.Current?.State == ProgressiveReminderDisplayState.CombinedVisible && limited.Current.Update.Directions.Count == 1,
             transition.Reason);
