@@ -1,12 +1,4 @@
-using System.Buffers;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using Microsoft.Win32;
-using NAudio.CoreAudioApi;
-using NAudio.Wave;
 
 namespace LiveCoachAI.Windows;
 

@@ -1,14 +1,5 @@
-using System.Collections.Concurrent;
-using System.Media;
-using System.Net.Http;
-using System.Runtime.Versioning;
-using System.Text.Json;
 using System.Collections.Generic;
-using System.Net.WebSockets;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using NAudio.Wave;
-using Label = System.Windows.Forms.Label;
 
 namespace LiveCoachAI.Windows;
 

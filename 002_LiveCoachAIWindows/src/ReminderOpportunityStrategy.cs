@@ -1,18 +1,3 @@
-using System.Collections.Concurrent;
-using System.Drawing.Drawing2D;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using NAudio.CoreAudioApi;
-using NAudio.Wave;
-
 namespace LiveCoachAI.Windows;
 
 /// <summary>

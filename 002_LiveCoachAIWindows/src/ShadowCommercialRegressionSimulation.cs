@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using LiveCoachAI.Windows;
 
 namespace LiveCoachAI.Windows;
 

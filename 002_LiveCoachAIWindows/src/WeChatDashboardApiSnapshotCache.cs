@@ -1,14 +1,5 @@
-using NAudio.Wave;
 using System;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Drawing.Imaging;
 using System.IO;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
