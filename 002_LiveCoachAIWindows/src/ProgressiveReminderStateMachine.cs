@@ -385,7 +385,8 @@ internal static class ProgressiveReminderSimulation
             stress.Accept(reminder, now);
             stress.Tick(now + 12500);
         }
-        harness.Assert("15_bounded_30m_stress_state", stress.TerminalCount <= 128 && stress.QueuedCount <= 8,
+        harness.Assert("15_bounded_30m_stress_state", stress.TerminalCount <= ProgressiveReminderOptions.Default.TerminalCacheSize &&
+            stress.QueuedCount <= ProgressiveReminderOptions.Default.MaxQueuedReminders,
             $"terminal={stress.TerminalCount};queued={stress.QueuedCount}");
 
         var noMicro = Machine();
