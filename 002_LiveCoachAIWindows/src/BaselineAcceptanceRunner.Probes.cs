@@ -132,7 +132,7 @@ internal static partial class BaselineAcceptanceRunner
         var comments = new List<SimComment>();
         var gifts = new List<AiCommercialRankInput>();
         var currentGifts = new List<AiCommercialRankInput>();
-        int roomBuildupIndex;
+        int burstIndex;
         switch (trigger)
         {
             case "major_fresh_gift":
@@ -148,9 +148,9 @@ internal static partial class BaselineAcceptanceRunner
                 // Three gifts arrive 1 s apart and are evaluated one at a time. Each frame carries
                 // only that burst as its gift list. The bursts total 999, with a fixed rank value
                 // of 3,900. Only the last decision is kept.
-                for (roomBuildupIndex = 0; roomBuildupIndex < giftBursts.Length; roomBuildupIndex++)
+                for (burstIndex = 0; burstIndex < giftBursts.Length; burstIndex++)
                 {
-                    var burst = giftBursts[roomBuildupIndex];
+                    var burst = giftBursts[burstIndex];
                     eventAt += 1_000;
                     var gift = Gift("晚风姐姐", "Lv38", burst.Item1, burst.Item2, eventAt);
                     // This replaces the list rather than appending, so each evaluation sees one

@@ -36,9 +36,9 @@ internal static partial class BaselineAcceptanceRunner
             long timestampMs,
             int viewerCount,
             IReadOnlyList<SimComment> comments,
-            IReadOnlyList<AiCommercialRankInput>? rank,
+            IReadOnlyList<AiCommercialRankInput>? gifts,
             bool newGift) =>
-            CreateFrame(session0, timestampMs, viewerCount, comments, rank, newGift);
+            CreateFrame(session0, timestampMs, viewerCount, comments, gifts, newGift);
 
         // The host speaks the published line at the given time, as the dry microphone would
         // confirm it, so the gate can credit the viewer's next positive response to an executed
