@@ -46,12 +46,11 @@ namespace LiveCoachAI.Windows
             // A missing or non-numeric --real-repeats yields 0, which means "use the per-mode
             // default"; any parsed value is held to 1..5, for example 9 becomes 5 and -2 becomes
             // 1.
-            var configuredRealRepeat = int.TryParse(
+            var realRepeat = int.TryParse(
                 Value(args, "--real-repeats"),
                 out var parsedRealRepeats)
                 ? Math.Clamp(parsedRealRepeats, 1, 5)
                 : 0;
-            var realRepeat = configuredRealRepeat;
             if (modelBenchmark15)
             {
                 await AddModelBenchmark15Cases(

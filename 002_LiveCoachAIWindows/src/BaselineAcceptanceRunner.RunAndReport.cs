@@ -22,23 +22,16 @@ internal static partial class BaselineAcceptanceRunner
             90_000, 20_000, 5);
         var activeSince = now - 1_680_000;
         int viewers = highLoadAllOnly ? 50 : 5;
-        var selectedOnline = new[] {
-            Rank("小暖", "Lv10", 0)
-        };
-        var actualRank = new[] { Rank("小暖", "Lv10", 0) };
 
         var gate = new HighValueSceneGate(options, evidence.Add);
         var timeline = new List<object>();
-        // The session is captured in a local so the Frame helper builds every frame for the same
-        // session.
-        var session0 = session;
         SignalFrame Frame(
             long timestampMs,
             int viewerCount,
             IReadOnlyList<SimComment> comments,
             IReadOnlyList<AiCommercialRankInput>? gifts,
             bool newGift) =>
-            CreateFrame(session0, timestampMs, viewerCount, comments, gifts, newGift);
+            CreateFrame(session, timestampMs, viewerCount, comments, gifts, newGift);
 
         // The host speaks the published line at the given time, as the dry microphone would
         // confirm it, so the gate can credit the viewer's next positive response to an executed
